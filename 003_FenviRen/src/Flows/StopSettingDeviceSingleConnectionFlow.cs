@@ -1,0 +1,34 @@
+using FenviRen.Global_Object;
+using FenviRen.JSON_Objects;
+using FenviRen.Utility;
+using System;
+using System.Collections.Generic;
+
+namespace FenviRen.Flows
+{
+    /// <summary>
+    /// Leaves device setup mode by resetting the app state to 0 and dropping captured MIDI events.
+    /// </summary>
+    public class StopSettingDeviceSingleConnectionFlow : IBaseFlow
+    {
+        public override Object process(Object data, String socketSessionID, BaseRequestJSonObject requestData)
+        {
+            // The state is reset before the try, so it changes even when the clear fails.
+            FenviRenFlow.APP_STATE = 0;
+            
+            Dictionary<object, object> response = new Dictionary<object, object>();
+            try
+            {
+                Utility.Utility.clearListMidiEvents();
+                response.Add("message", "SUCCESS");
+                response.Add("code", 0);
+            }
+            catch (Exception)
+            {
+                response.Add("message", "");
+                response.Add("code", -1);
+            }
+            return response;
+        }
+    }
+}

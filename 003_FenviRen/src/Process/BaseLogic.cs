@@ -1,0 +1,8 @@
+namespace FenviRen.Process {
+	/// <summary>
+	/// Has no state or members.
+	/// </summary>
+	internal class BaseLogic {
+		public BaseLogic() { }
+	}
+}

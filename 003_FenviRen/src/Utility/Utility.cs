@@ -1,0 +1,461 @@
+using IrrKlang;
+using Newtonsoft.Json;
+using NLog;
+using NAudio.Midi;
+using FenviRen.JSON_Objects;
+using FenviRen.Midi;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Management;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace FenviRen.Utility
+{
+	public class Utility
+	{
+        public static BaseRequestJSonObject parseRequestJson(string requestData) {
+			try
+			{
+				JsonSerializerSettings settings = new JsonSerializerSettings();
+				settings.DateParseHandling = DateParseHandling.None;
+				return JsonConvert.DeserializeObject<BaseRequestJSonObject>(requestData, settings);
+			}
+			catch (Exception ex)
+			{
+				return null;
+			}
+		}
+
+		public static long getTimeStamp()
+		{
+			return (int)DateTime.UtcNow.Subtract(new DateTime(1986, 6, 11)).TotalSeconds;
+		}
+
+		public static string strCurrentDate() {
+			return DateTime.Now.ToString ("yyyy-MM-dd HH:mm:ss");
+		}
+
+		public static string Encrypt(string text)
+		{
+			SymmetricAlgorithm algorithm = DES.Create();
+			ICryptoTransform transform = algorithm.CreateEncryptor(key, iv);
+			byte[] inputbuffer = Encoding.Unicode.GetBytes(text);
+			byte[] outputBuffer = transform.TransformFinalBlock(inputbuffer, 0, inputbuffer.Length);
+			return Convert.ToBase64String(outputBuffer);
+		}
+
+		public static string Decrypt(string text)
+		{
+			SymmetricAlgorithm algorithm = DES.Create();
+			ICryptoTransform transform = algorithm.CreateDecryptor(key, iv);
+			byte[] inputbuffer = Convert.FromBase64String(text);
+			byte[] outputBuffer = transform.TransformFinalBlock(inputbuffer, 0, inputbuffer.Length);
+			return Encoding.Unicode.GetString(outputBuffer);
+		}
+
+		public static string strCacheFolderPath(string clientID) 
+		{
+			checkCacheFolder ();
+			string folderUserPath = getUserPublicPath ()+"\\FenviRen\\cache\\"+clientID+"_EncryptionKey";
+			return folderUserPath;
+		}
+
+		public static string strMidiCacheFolderPath(string songID) 
+		{
+			checkCacheFolder ();
+			string folderUserPath = getUserPublicPath ()+"\\FenviRen\\cache\\"+songID+"_Protected";
+			return folderUserPath;
+		}
+
+		public static void checkCacheFolder() {
+			try
+			{
+				string folderPath = getUserPublicPath () + "\\FenviRen\\cache";
+				bool isExists = Directory.Exists(folderPath);
+				if (!isExists)
+					Directory.CreateDirectory (folderPath);
+			}	
+			catch (Exception ex)
+			{
+				Log.LoggerManager.logInfo(ex.Message);
+			}
+		} 
+
+		public static string getUserPublicPath()
+		{
+			String path = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+			DirectoryInfo info = new DirectoryInfo(path);
+			return info.Parent.FullName;
+		}
+
+		public static string strXMLCacheFolderPath(string songID, string lang) 
+		{
+			checkCacheFolder ();
+			string folderUserPath = getUserPublicPath () + "\\FenviRen\\cache\\" + songID + "_Protected_" + lang;
+			return folderUserPath;
+		}
+
+		public static string strPianoEXEFolderPath() 
+		{
+			string folderAppPath = AppDomain.CurrentDomain.BaseDirectory+"Startup.exe";
+			return folderAppPath;
+		}
+
+		public static string strWaveCacheFolderPath(int waveID) 
+		{
+			string folderAppPath = AppDomain.CurrentDomain.BaseDirectory+"\\normal\\1_"+waveID.ToString()+"_100.wav";
+			return folderAppPath;
+		}
+        
+		public static string strWavFilesCacheFolderPath(string wavename)
+	    {
+		    string folderAppPath = AppDomain.CurrentDomain.BaseDirectory+"\\countoff\\"+ wavename + ".wav";
+		    return folderAppPath;
+	    }
+        
+		public static bool clearListMidiDevices() 
+		{
+			Console.WriteLine ("Utility: clearListMidiDevices");
+			try{
+				lock (FenviRenFlow.listDevices) {
+					FenviRenFlow.currentMidiDevice = new MidiDevice ();
+					FenviRenFlow.listDevices.Clear ();
+				}
+				return true;
+			}
+			catch (Exception e) {
+				return false;
+			}
+		}
+
+		public static DateTime clearListMidiDevices(string dateSTR) 
+		{
+			try
+			{
+				DateTime clearTime = DateTime.UtcNow;
+				return clearTime;
+			}
+			catch (Exception e)
+			{
+				DateTime clearTime = DateTime.UtcNow;
+				return clearTime;
+			}
+		}
+
+		public static bool clearListMidiEvents() 
+		{
+			try{
+				lock (FenviRenFlow.listMidiEvents) 
+				{
+					FenviRenFlow.listMidiEvents.Clear ();
+				}
+				return true;
+			}
+			catch (Exception e) 
+			{
+				Log.LoggerManager.logInfo(e.Message);
+				return false;
+			}
+		}
+
+
+		public static bool isCompoundWithBeat(int beat, int beatType) 
+		{
+			bool isCompoundTime = false;
+			if (beat % 3 == 0 && beatType % 8 == 0 || beat >= 6 && beatType != 4)
+				isCompoundTime = true;
+			else 
+				isCompoundTime = false;
+			return isCompoundTime;
+		}
+
+		public static int getNumberCountOfBeatWithStartBeat(int startBeat, int beat, int beatType, int numBufferMeasures) 
+		{
+			int defaultNumberCount = startBeat;
+			if (beat == 2 && beatType == 2) {
+				defaultNumberCount = (startBeat == 1) ? 5 : 7;               
+			} else if (beat == 6 && beatType == 4) {
+
+				if (startBeat == 1 || startBeat == 3) {
+					defaultNumberCount = 5;
+				} else if (startBeat == 2) {
+					defaultNumberCount = 6;
+				} else if (startBeat > 3) {
+					defaultNumberCount = 9;
+						
+				}
+
+			} else {
+				defaultNumberCount = defaultNumberCount + (beat * numBufferMeasures);
+			}
+			return defaultNumberCount;
+		}
+
+		public static float getTickSpacingWithTempo(int tempo, int beat, int beatType) 
+		{
+			float fltCommonSong = 4f;
+			float fltMinute = 60000f;
+
+			float fltSongTempo = fltMinute/tempo;
+
+			if (beat == 2 && beatType == 2) {
+				return ((fltCommonSong/4)*(fltSongTempo));
+			} else {
+				return (((fltCommonSong/beatType) * (fltSongTempo)));
+			}
+		}
+        
+		public static List<int> generateCountOffIndexesWithTicks(ArrayList listCountOff) 
+		{
+		    List<int> listCountOffIndex = new List<int>();
+		    for (int i = 0; i < listCountOff.Count; i++)
+		    {
+				try
+				{
+					int indexCountOff = Global_Object.SongObject.countOffSoundCollectionFrontEnd[listCountOff[i].ToString()];
+					if (indexCountOff != 0 && CountOffPcmCache.HasIndex(indexCountOff))
+						listCountOffIndex.Add(indexCountOff);
+					else
+						Log.LoggerManager.logInfo("[CountOff] Skip idx=" + indexCountOff + " (zero or not in PCM cache)");
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine(ex.Message);
+				}
+		    }
+			return listCountOffIndex;
+		}
+
+		public static List<ISoundSource> generateCountOffSoundWithTicks(ArrayList listCountOff, Dictionary<int, ISoundSource> countOffSounds)
+        {
+            List<ISoundSource> listCountOffSound = new List<ISoundSource>();
+            for (int i = 0; i < listCountOff.Count; i++)
+            {
+                try
+                {
+                    int indexCountOff = Global_Object.SongObject.countOffSoundCollectionFrontEnd[listCountOff[i].ToString()];
+
+                    ISoundSource soundCountOff = countOffSounds[indexCountOff];
+                    if (soundCountOff != null && indexCountOff != 0)
+                        listCountOffSound.Add(soundCountOff);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
+                }
+            }
+            return listCountOffSound;
+        }
+
+        /// <summary>
+        /// 拍子と開始拍からカウントオフの音源リストを生成する
+        /// </summary>
+		public static List<ISoundSource> generateCountOffSoundWithTicks(int pNumTicks, int pTimeSpacing, int beat, int beatType, int startBeat, Dictionary<int, ISoundSource> countOffSounds)
+		{
+			List<ISoundSource> listCountOffSound = new List<ISoundSource>();
+			bool isCompoundTime = isCompoundWithBeat(beat, beatType);
+
+			int countQuarter = isCompoundTime ? (int)Math.Ceiling((double)pNumTicks/3) : pNumTicks;
+			
+			int beatInCompoundTime = 0;
+
+			beatInCompoundTime = isCompoundTime ? (beat / 3) : beat;
+			int soundIndex = 0;
+			for (int i = 1; i <= pNumTicks; i++) 
+			{
+				if (beat > 0 && beatType==2) 
+				{
+					if (startBeat == 1) 
+					{
+						if (i == 1)
+							soundIndex = 26;
+						else if (i == 3)
+							soundIndex = 27;
+						else
+							soundIndex = 25;
+					}
+					else
+					{
+						if (i == 1)
+							soundIndex = 1;
+						else if (i == 3)
+							soundIndex = 26;
+						else if (i == 5)
+							soundIndex = 27;
+						else
+							soundIndex = 25;	
+					}
+				}
+				else
+				{
+					float value = isCompoundTime ? ((float)i + 2) / 3f : (float)i;
+					if (System.Math.IEEERemainder((double)value, 1.0) == 0)
+					{
+						if (value == countQuarter) 
+						{
+							soundIndex = 27;
+						}
+						else if (value == countQuarter - 1)
+						{
+							soundIndex = 26;
+						}
+						else 
+						{
+							float beatTimes = value > beatInCompoundTime ? (float)Math.Floor((value-1)/beatInCompoundTime) : 0;
+							soundIndex = (int)(value - ((float)beatTimes * beatInCompoundTime));
+						}
+					}
+					else 
+					{
+						soundIndex = 25;
+					}
+				}
+
+				try
+				{
+					ISoundSource soundCountOff = countOffSounds[soundIndex];
+					if (soundCountOff != null && soundIndex != 0)
+						listCountOffSound.Add(soundCountOff);
+				}
+				catch (Exception ex)
+				{
+					Console.WriteLine(ex.Message);
+				}
+
+			}
+			return listCountOffSound;
+		}
+
+		public static bool isDoubleEqual(double x, double y)
+		{
+			return Math.Abs(x - y) < 0.0000001;
+		}
+
+        private static readonly DateTime Jan1St1970 = new DateTime
+    (1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+        public static long Millis => (long)(DateTime.UtcNow - Jan1St1970).TotalMilliseconds;
+
+		public static void stopAllMidiNote() {
+			try 
+			{
+				for (int i = 1; i < 17; i++) 
+				{
+					for (int j = 0; j < 128; j++) 
+					{
+						//stop all the note
+						NoteOnEvent noteOn = new NoteOnEvent(0, i, j, 0,0);
+						if (MidiInOut.midiOut != null) MidiInOut.midiOut.Send(noteOn.GetAsShortMessage());
+					}
+				}
+			} 
+			catch (Exception ex) 
+			{
+				Console.WriteLine(ex.Message);
+			}
+			return;
+		}
+
+		public static void sleep(DateTime time, int durationInMiliseconds) 
+		{
+			while (true)
+			{
+				if (remainTime(time)>=durationInMiliseconds)
+					return;
+			}
+    	}
+
+		public static int remainTime(DateTime time)
+		{
+			return (int)Math.Abs((DateTime.UtcNow - time).TotalMilliseconds);
+		}
+
+		// password based encryption helper
+		public static byte[] Encrypt(byte[] plain, string password)
+        {
+            var algorithm = Rijndael.Create();
+            var key = new Rfc2898DeriveBytes(password, SALT);
+
+            algorithm.Key = key.GetBytes(32);
+            algorithm.IV = key.GetBytes(16);
+
+            var output = new MemoryStream();
+            var encryptor = new CryptoStream(output, algorithm.CreateEncryptor(), CryptoStreamMode.Write);
+
+            encryptor.Write(plain, 0, plain.Length);
+            encryptor.Close(); // <<<< this is pretty important ;)
+
+            return output.ToArray();
+        }
+
+        public static byte[] Decrypt(byte[] cipher, string password)
+        {
+            var algorithm = Rijndael.Create();
+            var key = new Rfc2898DeriveBytes(password, SALT);
+
+            algorithm.Key = key.GetBytes(32);
+            algorithm.IV = key.GetBytes(16);
+
+            var output = new MemoryStream();
+            var decryptor = new CryptoStream(output, algorithm.CreateDecryptor(), CryptoStreamMode.Write);
+
+            decryptor.Write(cipher, 0, cipher.Length);
+            decryptor.Close();
+
+            return output.ToArray();
+        }
+        //Encryption stuff
+        private static byte[] key = Encoding.ASCII.GetBytes("KEY_HERE");
+        private static byte[] iv = Encoding.ASCII.GetBytes("IV_HERE!");
+        private static readonly byte[] SALT = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
+
+    }
+
+    public class WhiteNoteConverter
+    {
+        private static int noteRange = 12;
+        private static string[] arrayNoteName = { "C", "Csharp" , "D","Dsharp" , "E",
+            "F", "Fsharp", "G", "Gsharp", "A" , "Asharp",
+            "B" };
+
+        public static WhiteNote getWhiteNote(int noteNumber)
+        {
+            WhiteNote noteObject = new WhiteNote();
+
+            int notePitchLoca = noteNumber % noteRange;
+            
+            noteObject.octave = 0;
+            noteObject.pitch = "";
+
+            for (int i = 0; i <= arrayNoteName.Length; i++)
+            {
+                if (notePitchLoca == i)
+                {
+                    noteObject.pitch = arrayNoteName[i];
+                    noteObject.octave = (noteNumber / noteRange) - 1;
+                    break;
+                }
+            }
+            return noteObject;
+        }
+
+        public static int convertWhiteNoteToNumber(string pitch, int octave) 
+        {
+            int whiteNoteNumber = (octave + 1) * noteRange;
+
+            for (int i = 0 ; i < arrayNoteName.Length; i++)
+            {
+                if (pitch == arrayNoteName[i])
+                {
+                    whiteNoteNumber = whiteNoteNumber + i;
+                    break;
+                }
+            }
+
+            return whiteNoteNumber;
+        }
+    }
+}
