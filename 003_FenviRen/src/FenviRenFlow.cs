@@ -74,7 +74,7 @@ namespace FenviRen
                 {
                     // Looked up before the method checks so both special cases below run even when
                     // the method ID has no flow registered.
-                    IBaseFlow serviceConnection = Flows.Instance[requestData.methodName];
+                    IBaseFlow serviceConnection = Global_Object.Flows.Instance[requestData.methodName];
                     // Method 45 with fewer than two sessions resets keep-alive session, token and
                     // APP_STATE to their defaults; with two or more sessions the shared state is
                     // left alone.
@@ -192,7 +192,7 @@ namespace FenviRen
         /// Any socket error on any session clears the shared keep-alive, token and APP_STATE, even
         /// if this session is not the keep-alive one.
         /// </summary>
-        protected override void OnError(ErrorEventArgs e)
+        protected override void OnError(WebSocketSharp.ErrorEventArgs e)
         {
             try
             {

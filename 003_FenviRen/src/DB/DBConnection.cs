@@ -22,7 +22,7 @@ namespace FenviRen.DB
                 // can each create a connection.
                 if (instance == null)
                 {
-                    instance = new SQLiteConnection(FenviRen.Utility.Utility.getUserPublicPath() + "\\FenviRen\\db\\fenviRen.db", true);
+                    instance = new SQLiteConnection(System.IO.Path.Combine(FenviRen.Utility.Utility.getUserPublicPath(), "FenviRen", "db", "fenviRen.db"), true);
                 }
                 return instance;
             }

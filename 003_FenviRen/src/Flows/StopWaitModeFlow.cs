@@ -7,7 +7,6 @@ using FenviRen.Global_Object;
 using FenviRen.JSON_Objects;
 using FenviRen.Log;
 using FenviRen.Midi;
-using FenviRen.Network;
 using FenviRen.Players;
 using FenviRen.Process;
 using FenviRen.Utility;

@@ -1,4 +1,3 @@
-using CrashReporterDotNET;
 using LoggerManager = FenviRen.Log.LoggerManager;
 using System.Threading;
 using Newtonsoft.Json.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using CrashReporterDotNET;
 using LoggerManager = FenviRen.Log.LoggerManager;
 using System.Threading;
 using System.ComponentModel;

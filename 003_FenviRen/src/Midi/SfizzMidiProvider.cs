@@ -360,7 +360,7 @@ namespace FenviRen.Midi
                 IList msgs = pl.messages;
                 for (int mi = 0; mi < msgs.Count; mi++)
                 {
-                    MidiEvent me = (MidiEvent)msgs[mi];
+                    var me = (NAudio.Midi.MidiEvent)msgs[mi];
                     int cmd = (int)me.CommandCode;
                     if (cmd < 0x80 || cmd >= 0xF0) continue;
                     int sm;
@@ -433,7 +433,7 @@ namespace FenviRen.Midi
                 IList msgs = pl.messages;
                 for (int mi = 0; mi < msgs.Count; mi++)
                 {
-                    MidiEvent me = (MidiEvent)msgs[mi];
+                    var me = (NAudio.Midi.MidiEvent)msgs[mi];
                     int cmd = (int)me.CommandCode;
                     if (cmd < 0x80 || cmd >= 0xF0) continue;
                     int sm;

@@ -13,7 +13,7 @@ using FenviRen.Log;
 using FenviRen.Midi;
 using FenviRen.StemsPlayer;
 using FenviRen.Utility;
-using static FenviRenFlow;
+using static FenviRen.FenviRenFlow;
 
 namespace FenviRen.Process
 {
@@ -460,7 +460,7 @@ namespace FenviRen.Process
             {
                 double midiEventTime = 0;
 
-                foreach (MidiEvent evt in midiFile.Events[track])
+                foreach (NAudio.Midi.MidiEvent evt in midiFile.Events[track])
                 {
                     // Meta events are skipped, so tempo changes in the file itself never affect
                     // timing. Timing comes only from the tempo entries built above.

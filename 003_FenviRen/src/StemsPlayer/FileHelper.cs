@@ -10,9 +10,7 @@ namespace FenviRen.StemsPlayer
     {
         public static string GetRootPath()
         {
-            string publicDocs = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
-            var parent = new DirectoryInfo(publicDocs).Parent;
-            return Path.Combine(parent.FullName, "FenviRen");
+            return Path.Combine(FenviRen.Utility.Utility.getUserPublicPath(), "FenviRen");
         }
     }
 

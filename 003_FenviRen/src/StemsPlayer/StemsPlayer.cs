@@ -811,7 +811,7 @@ namespace FenviRen.StemsPlayer
                 proc.Channels = ch;
                 proc.Tempo = rate;
                 proc.Pitch = 1.0;
-                proc.SetSetting(SoundTouch.SettingId.UseQuickseek, 0);
+                proc.SetSetting(SoundTouch.SettingId.UseQuickSeek, 0);
 
                 int chunkFrames = 4096;
                 int chunkLen = chunkFrames * ch;

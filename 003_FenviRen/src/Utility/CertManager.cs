@@ -21,7 +21,10 @@ namespace FenviRen.Utility
         /// </summary>
         public const string CertPassword = "CERT_PASSWORD_PLACEHOLDER";
 
-        private const string ManifestUrl = "https://cert-manifest.example/cert/130717/manifest.json";
+        /// <summary>
+        /// FENVIREN_CERT_MANIFEST_URL points a run or a test at another manifest server.
+        /// </summary>
+        private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("FENVIREN_CERT_MANIFEST_URL") ?? "https://cert-manifest.example/cert/130717/manifest.json";
         /// <summary>
         /// Manifest is polled hourly after a random start delay of up to 2 minutes.
         /// </summary>

@@ -87,6 +87,8 @@ namespace FenviRen.Utility
 		public static string getUserPublicPath()
 		{
 			String path = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+			// No Public folder (Mono on Linux): the user's profile is the public root.
+			if (path == "") return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 			DirectoryInfo info = new DirectoryInfo(path);
 			return info.Parent.FullName;
 		}
