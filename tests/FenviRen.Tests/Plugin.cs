@@ -43,16 +43,18 @@ namespace FenviRen.Tests
 
         public string ManifestUrl { get; }
 
-        /// <summary>Starts a program from the build output with this plug-in's environment.</summary>
+        /// <summary>
+        /// Starts a program from the build output with this plug-in's environment; its console
+        /// output goes to a file in Root, out of the test report.
+        /// </summary>
         public Process Run(string exe, string args = "", bool redirectInput = false)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, exe) + "\" " + args)
+            string command = "exec mono '" + Path.Combine(BinDir, exe) + "' " + args + " >> '" + Path.Combine(Root, "console.txt") + "' 2>&1";
+            var info = new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"")
             {
                 UseShellExecute = false,
                 WorkingDirectory = BinDir,
                 RedirectStandardInput = redirectInput,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
             };
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -60,13 +62,7 @@ namespace FenviRen.Tests
             info.EnvironmentVariables["FENVIREN_AUDIO_CAPTURE"] = CapturePath;
             info.EnvironmentVariables["FENVIREN_CERT_MANIFEST_URL"] = ManifestUrl;
             foreach (var v in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "MONO_REGISTRY_PATH" }) info.EnvironmentVariables.Remove(v);
-            var p = Process.Start(info);
-            // The programs' console chatter is kept out of the test report.
-            p.OutputDataReceived += (s, e) => { };
-            p.ErrorDataReceived += (s, e) => { };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            return p;
+            return Process.Start(info);
         }
 
         /// <summary>Starts the plug-in and waits until it answers ping.</summary>
@@ -84,7 +80,8 @@ namespace FenviRen.Tests
             {
                 try
                 {
-                    using (var c = new Client()) { c.Call(1); return; }
+                    using (var probe = new Client()) probe.Call(1);
+                    return;
                 }
                 catch (Exception) when (DateTime.UtcNow < until) { Thread.Sleep(300); }
             }
@@ -183,6 +180,7 @@ namespace FenviRen.Tests
 
         public Client()
         {
+            socket.Log.Output = (d, s) => { };
             socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             socket.SslConfiguration.ServerCertificateValidationCallback = (s, cert, chain, errors) => { ServerCertificate = cert; return true; };
             socket.OnMessage += (s, e) =>
