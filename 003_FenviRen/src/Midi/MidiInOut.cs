@@ -291,6 +291,7 @@ namespace FenviRen.Midi
                 // set to DB
                 try
                 {
+                    FenviRen.DB.DeviceHelper.resetIsLatest();
                     DB.Device newDevice = new DB.Device();
                     newDevice.deviceName = device.deviceName;
                     newDevice.createdDate = FenviRen.Utility.Utility.strCurrentDate();
