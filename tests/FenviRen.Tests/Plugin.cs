@@ -30,6 +30,7 @@ namespace FenviRen.Tests
         public string CapturePath => Path.Combine(Root, "capture.wav");
         public string DataDir => Path.Combine(Home, "FenviRen");
         public string LogText => ReadShared(Path.Combine(DataDir, "log.txt"));
+        public string ConsoleText => ReadShared(Path.Combine(Root, "console.txt"));
         private Process process;
         private readonly List<Client> clients = new List<Client>();
 
