@@ -13,15 +13,15 @@ namespace FenviRen.Tests
     {
         private const string Piano = "Stub Piano";
 
-        /// <summary>Prepare (9) for the whole test song at 120 BPM in 4/4 with the given count-off.</summary>
-        public static JToken Prepare(Client c, string songId, int ticks, int tickMs, object audio = null)
+        /// <summary>Prepare (9) for the whole test song in 4/4 with the given count-off; audio adds or replaces fields.</summary>
+        public static JToken Prepare(Client c, string songId, int ticks, int tickMs, object audio = null, int tempo = 120)
         {
             var names = new[] { "oneSound", "twoSound", "threeSound", "fourSound" }.Take(ticks).ToArray();
             var data = JObject.FromObject(new
             {
                 songId,
                 timeSignature = new { beats = 4, beatType = 4 },
-                tempo = 120,
+                tempo,
                 startMeasure = 1, endMeasure = 2, startBeat = 1, endBeat = 4,
                 startTime = 0, endTime = 2000, startPosition = 1,
                 tickSpacing = tickMs,
