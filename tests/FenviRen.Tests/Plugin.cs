@@ -156,7 +156,18 @@ namespace FenviRen.Tests
         public void Dispose()
         {
             foreach (var c in clients) c.Dispose();
-            if (process != null && !process.HasExited) { process.Kill(); process.WaitForExit(5000); }
+            // The plug-in, and one that the launcher started, run with this HOME.
+            foreach (var dir in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("FenviRenPlugin.exe")
+                        && File.ReadAllText(Path.Combine(dir, "environ")).Contains("HOME=" + Home + "\0"))
+                        Process.GetProcessById(int.Parse(Path.GetFileName(dir))).Kill();
+                }
+                catch (Exception) { }
+            }
+            process?.WaitForExit(5000);
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
@@ -174,7 +185,7 @@ namespace FenviRen.Tests
         private readonly WebSocket socket = new WebSocket("wss://127.0.0.1:" + Plugin.Port + "/");
         private readonly BlockingCollection<JObject> replies = new BlockingCollection<JObject>();
         public readonly BlockingCollection<JObject> Pushed = new BlockingCollection<JObject>();
-        public X509Certificate ServerCertificate { get; private set; }
+        public string ServerThumbprint { get; private set; }
         public string ClientId = "client-1";
         public string Token = "token-1";
         public string Lang = "en";
@@ -183,7 +194,7 @@ namespace FenviRen.Tests
         {
             socket.Log.Output = (d, s) => { };
             socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-            socket.SslConfiguration.ServerCertificateValidationCallback = (s, cert, chain, errors) => { ServerCertificate = cert; return true; };
+            socket.SslConfiguration.ServerCertificateValidationCallback = (s, cert, chain, errors) => { ServerThumbprint = cert.GetCertHashString(); return true; };
             socket.OnMessage += (s, e) =>
             {
                 var message = JObject.Parse(e.Data);
