@@ -32,7 +32,8 @@ namespace FenviRen.Tests
             return c.Call(9, data, 60000)["data"];
         }
 
-        private static Plugin StartWithSong(out Client c)
+        /// <summary>A started plug-in with a keyboard and the test song saved as song-1.</summary>
+        public static Plugin StartWithSong(out Client c)
         {
             var plugin = new Plugin(keyboards: Piano).Start();
             c = plugin.Connect();

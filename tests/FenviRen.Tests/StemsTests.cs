@@ -76,19 +76,11 @@ namespace FenviRen.Tests
             return (s1 * s1 + s2 * s2 - coeff * s1 * s2) / (stereo.Length / 2.0);
         }
 
-        private static Plugin StartWithSong(out Client c)
-        {
-            var plugin = new Plugin().Start();
-            c = plugin.Connect();
-            c.Call(6, Songs.Save("song-1", Songs.TwoChannels()));
-            return plugin;
-        }
-
         [Fact]
         public void Stems_are_cached_once_and_play_stretched_to_the_songs_tempo()
         {
             Client c;
-            using (var plugin = StartWithSong(out c))
+            using (var plugin = PlaybackTests.StartWithSong(out c))
             {
                 Assert.Equal(0, (int)PlaybackTests.Prepare(c, "song-1", 1, 100, Stems(120), tempo: 60)["code"]);
                 var files = Cached(plugin);
@@ -119,7 +111,7 @@ namespace FenviRen.Tests
         public void Stop_ends_the_stems()
         {
             Client c;
-            using (var plugin = StartWithSong(out c))
+            using (var plugin = PlaybackTests.StartWithSong(out c))
             {
                 PlaybackTests.Prepare(c, "song-1", 1, 100, Stems(120), tempo: 60);
                 c.Call(12, new { songId = "song-1" });
@@ -137,7 +129,7 @@ namespace FenviRen.Tests
         public void A_changed_tempo_renames_the_cached_file_instead_of_downloading()
         {
             Client c;
-            using (var plugin = StartWithSong(out c))
+            using (var plugin = PlaybackTests.StartWithSong(out c))
             {
                 PlaybackTests.Prepare(c, "song-1", 1, 100, Stems(120), tempo: 60);
                 var renamed = Cached(plugin).Select(n => n.Replace("_120_", "_100_")).ToArray();
@@ -152,7 +144,7 @@ namespace FenviRen.Tests
         public void A_small_or_non_mp3_download_falls_back_to_the_midi_file()
         {
             Client c;
-            using (var plugin = StartWithSong(out c))
+            using (var plugin = PlaybackTests.StartWithSong(out c))
             {
                 foreach (var bad in new[] { "small.mp3", "text.mp3" })
                 {
