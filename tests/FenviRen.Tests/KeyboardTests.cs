@@ -32,6 +32,7 @@ namespace FenviRen.Tests
 
                 plugin.PlugKeyboard("Tiny Keys");
                 Plugin.Until(() => Listed().Length == 2, "the second keyboard");
+                Thread.Sleep(1000); // the reload opens the stored latest keyboard just after listing
                 Assert.Equal(new[] { "Stub Piano 0", "Tiny Keys 1" }, Listed());
 
                 Assert.Equal("SUCCESS", (string)c.Call(4, new { deviceName = "Tiny Keys 1" })["data"]["message"]);
@@ -40,8 +41,7 @@ namespace FenviRen.Tests
                     Assert.Equal("Tiny Keys 1", db.ExecuteScalar<string>("SELECT deviceName FROM Device WHERE isLatest = 1"));
 
                 plugin.UnplugKeyboard("Tiny Keys");
-                Plugin.Until(() => Listed().Length == 1, "the keyboard to go");
-                Assert.Equal("Stub Piano 0", (string)c.Call(7)["data"]["deviceName"]);
+                Plugin.Until(() => Listed().Length == 1 && (string)c.Call(7)["data"]["deviceName"] == "Stub Piano 0", "the keyboard to go");
             }
         }
 
