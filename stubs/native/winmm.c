@@ -73,7 +73,7 @@ int midiInGetDevCaps(intptr_t device, struct midi_in_caps *caps, int size)
     int result = BAD_DEVICE;
     if (device >= 0 && device < n) {
         memset(caps, 0, sizeof *caps);
-        snprintf(caps->name, NAME_LEN, "%s", names[device]->d_name);
+        snprintf(caps->name, NAME_LEN, "%.31s", names[device]->d_name);
         result = 0;
     }
     free_names(names, n);
