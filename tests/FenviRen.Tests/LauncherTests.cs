@@ -9,17 +9,20 @@ namespace FenviRen.Tests
         [Fact]
         public void The_link_registers_the_launcher_and_starts_the_plugin_as_a_browser_call()
         {
+            Process launcher;
             using (var plugin = new Plugin())
             {
                 using (var command = Registry.ClassesRoot.CreateSubKey(@"pianoApp\shell\open\command"))
                     command.SetValue(string.Empty, "/old/place/Startup.exe %1");
-                var launcher = plugin.Run("Startup.exe", "pianoapp:68");
-                Assert.True(launcher.WaitForExit(20000));
+                launcher = plugin.Run("Startup.exe", "pianoapp:68");
                 plugin.WaitForPing();
                 using (var command = Registry.ClassesRoot.OpenSubKey(@"pianoApp\shell\open\command"))
-                    Assert.Equal(Plugin.BinDir + "/Startup.exe %1", (string)command.GetValue(string.Empty));
+                    Assert.Equal("\"" + Plugin.BinDir + "/Startup.exe\" \"%1\"", (string)command.GetValue(string.Empty));
                 Plugin.Until(() => plugin.LogText.Contains("browser call=True"), "the browser launch in the log");
+                // The launcher holds its single-copy mutex while the plug-in runs.
+                Assert.False(launcher.HasExited);
             }
+            Assert.True(launcher.WaitForExit(10000));
         }
 
         [Fact]
@@ -27,7 +30,7 @@ namespace FenviRen.Tests
         {
             using (var plugin = new Plugin())
             {
-                Assert.True(plugin.Run("Startup.exe", "something-else").WaitForExit(20000));
+                plugin.Run("Startup.exe", "something-else");
                 plugin.WaitForPing();
                 Assert.Contains("browser call=False", plugin.LogText);
             }

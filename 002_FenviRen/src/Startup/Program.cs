@@ -38,8 +38,8 @@ namespace Startup
                     catch (Exception)
                     {
                     }
-                    // Ownership is released only after the launch call returns, since the process
-                    // start does not wait for the plugin to exit.
+                    // Ownership is released only after the launch call returns, and that call waits
+                    // for the plugin to exit, so a second link while it runs goes to the broadcast.
                     mutex.ReleaseMutex();
                 }
                 else
@@ -63,15 +63,20 @@ namespace Startup
                 key.SetValue(string.Empty, "URL: pianoApp Protocol");
                 key.SetValue("URL Protocol", string.Empty);
                 //command key
+                RegistryKey protocolKey = key;
                 key = key.CreateSubKey(@"shell\open\command");
-                key.SetValue(string.Empty, AppDomain.CurrentDomain.BaseDirectory + "Startup.exe %1");
+                protocolKey.Close();
+                key.SetValue(string.Empty, "\"" + AppDomain.CurrentDomain.BaseDirectory + "Startup.exe\" \"%1\"");
             }
             else
             {
-                // Reopened writable so the command path follows wherever the launcher now lives.
-                key = Registry.ClassesRoot.OpenSubKey("pianoApp", true);
-                key = key.OpenSubKey(@"shell\open\command", true);
-                key.SetValue(string.Empty, AppDomain.CurrentDomain.BaseDirectory + "Startup.exe %1");
+                // Reopened writable so the command path follows wherever the launcher now lives;
+                // a missing command key is made again.
+                key.Close();
+                RegistryKey protocolKey = Registry.ClassesRoot.OpenSubKey("pianoApp", true);
+                key = protocolKey.CreateSubKey(@"shell\open\command");
+                protocolKey.Close();
+                key.SetValue(string.Empty, "\"" + AppDomain.CurrentDomain.BaseDirectory + "Startup.exe\" \"%1\"");
             }
             key.Close();
         }
@@ -98,6 +103,7 @@ namespace Startup
             try
             {
                 Process p = Process.Start(info);
+                p?.WaitForExit();
             }
             catch (Exception)
             {
