@@ -189,17 +189,20 @@ namespace FenviRen
         }
 
         /// <summary>
-        /// Any socket error on any session clears the shared keep-alive, token and APP_STATE, even
-        /// if this session is not the keep-alive one.
+        /// A socket error on the keep-alive session clears the shared keep-alive, token and
+        /// APP_STATE, as its close does.
         /// </summary>
         protected override void OnError(WebSocketSharp.ErrorEventArgs e)
         {
             try
             {
-                LoggerManager.logInfo("Keep Alive from Front End is disconnected: ");
-                keepAliveSessionID = "";
-                token = "";
-                APP_STATE = 0;
+                if (keepAliveSessionID == this.ID)
+                {
+                    LoggerManager.logInfo("Keep Alive from Front End is disconnected: ");
+                    keepAliveSessionID = "";
+                    token = "";
+                    APP_STATE = 0;
+                }
             }
             catch (Exception ex)
             {

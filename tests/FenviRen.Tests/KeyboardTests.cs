@@ -74,6 +74,7 @@ namespace FenviRen.Tests
             Client c;
             using (var plugin = StartWithPiano(out c))
             {
+                Assert.Equal(-1, (int)c.Call(14, new { LowestNote = "A0", HighestNote = "C8" })["data"]["code"]);
                 var saved = c.Call(14, new { LowestNote = new { pitch = "A", octave = 0 }, HighestNote = new { pitch = "C", octave = 8 } })["data"];
                 Assert.Equal("SUCCESS", (string)saved["message"]);
                 var session = c.Call(2)["data"];

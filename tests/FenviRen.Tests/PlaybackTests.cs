@@ -14,7 +14,7 @@ namespace FenviRen.Tests
         private const string Piano = "Stub Piano";
 
         /// <summary>Prepare (9) for the whole test song in 4/4 with the given count-off; audio adds or replaces fields.</summary>
-        public static JToken Prepare(Client c, string songId, int ticks, int tickMs, object audio = null, int tempo = 120)
+        public static JToken Prepare(Client c, string songId, int ticks, int tickMs, object audio = null, int tempo = 120, bool tickTimes = true)
         {
             var names = new[] { "oneSound", "twoSound", "threeSound", "fourSound" }.Take(ticks).ToArray();
             var data = JObject.FromObject(new
@@ -29,6 +29,7 @@ namespace FenviRen.Tests
                 listCountOffTime = names.Select(n => tickMs).ToArray(),
             });
             if (audio != null) data.Merge(JObject.FromObject(audio));
+            if (!tickTimes) data.Remove("listCountOffTime");
             return c.Call(9, data, 60000)["data"];
         }
 
@@ -75,6 +76,24 @@ namespace FenviRen.Tests
                 Assert.DoesNotContain("Skip idx", plugin.LogText);
                 float[] afterCountOff = plugin.Capture(mark + 44100 * 13 / 10);
                 Assert.True(Plugin.Peak(afterCountOff) > 0.05f, "the song is heard");
+            }
+        }
+
+        [Fact]
+        public void Prepare_fails_for_a_song_not_cached_and_without_tick_times_counts_by_the_spacing()
+        {
+            Client c;
+            using (var plugin = StartWithSong(out c))
+            {
+                Assert.Equal(-1, (int)Prepare(c, "song-9", 2, 250)["code"]);
+                var prepared = Prepare(c, "song-1", 2, 250, tickTimes: false);
+                Assert.Equal(0, (int)prepared["code"]);
+                Assert.Equal(500.0, (double)prepared["duration"]);
+                long mark = plugin.CaptureFrames;
+                c.Call(12, new { songId = "song-1" });
+                c.Call(15);
+                Thread.Sleep(1000);
+                Assert.True(Plugin.Peak(plugin.Capture(mark)) > 0.05f, "the song is heard");
             }
         }
 

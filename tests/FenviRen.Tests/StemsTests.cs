@@ -126,6 +126,37 @@ namespace FenviRen.Tests
         }
 
         [Fact]
+        public void A_second_play_while_the_first_waits_still_plays_the_stems()
+        {
+            Client c;
+            using (var plugin = PlaybackTests.StartWithSong(out c))
+            {
+                PlaybackTests.Prepare(c, "song-1", 4, 250, Stems(120), tempo: 60);
+                long mark = plugin.CaptureFrames;
+                c.Call(12, new { songId = "song-1" });
+                Thread.Sleep(100);
+                c.Call(12, new { songId = "song-1" });
+                Thread.Sleep(2500);
+                Assert.True(Plugin.Peak(plugin.Capture(mark)) > 0.05f, "the stems play");
+            }
+        }
+
+        [Fact]
+        public void An_empty_section_ends_the_song()
+        {
+            Client c;
+            using (var plugin = PlaybackTests.StartWithSong(out c))
+            {
+                var section = JObject.FromObject(Stems(120));
+                section["startTime"] = 1000;
+                section["endTime"] = 1000;
+                Assert.Equal(0, (int)PlaybackTests.Prepare(c, "song-1", 1, 100, section, tempo: 60)["code"]);
+                c.Call(12, new { songId = "song-1" });
+                Plugin.Until(() => plugin.LogText.Contains("song ended, stop requested=False"), "the song to end");
+            }
+        }
+
+        [Fact]
         public void A_changed_tempo_renames_the_cached_file_instead_of_downloading()
         {
             Client c;

@@ -192,8 +192,8 @@ namespace FenviRen.CountOffPlayer
 
                     // Lưu default device ID để EnsureEngine sau phát hiện default
                     // device đổi (swap amply/speaker) và tạo lại engine.
-                    var enumerator = new MMDeviceEnumerator();
-                    var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    MMDevice defaultDevice;
+                    using (var enumerator = new MMDeviceEnumerator()) defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     _wasapi = new WasapiOut(defaultDevice, AudioClientShareMode.Shared, true, WASAPI_BUFFER_MS);
                     _wasapi.PlaybackStopped += OnWasapiStopped;
                     // The id is recorded before Init, so a failed Init still leaves the new id
@@ -221,6 +221,7 @@ namespace FenviRen.CountOffPlayer
                 catch (Exception ex)
                 {
                     Logger.Log($"[CountOff] WASAPI init FAILED: {ex.GetType().Name}: {ex.Message}");
+                    if (_wasapi != null) { _wasapi.PlaybackStopped -= OnWasapiStopped; try { _wasapi.Dispose(); } catch { } }
                     _wasapi = null;
                     _mixer = null;
                     _mixerFormat = null;
@@ -270,6 +271,7 @@ namespace FenviRen.CountOffPlayer
             if (_mixer == null || _mixerFormat == null)
             {
                 Logger.Log("[CountOff] engine chưa sẵn sàng sau EnsureEngine — bỏ count-off lần này");
+                onDone?.Invoke();
                 return;
             }
 

@@ -24,9 +24,9 @@ namespace FenviRen.DB
                 var temp = DBConnection.Instance.Table<PracticeMinutes>().Where(v => v.clientID.Equals(clientId) && v.songID.Equals(songID));
                 foreach (PracticeMinutes obj in temp)
                 {
-                    DBConnection.releaseSQLITEConnection();
                     response.Add(obj);
                 }
+                DBConnection.releaseSQLITEConnection();
                 return response;
             }
             catch (Exception e)

@@ -34,8 +34,8 @@ namespace FenviRen.Flows
                 if (!File.Exists(Utility.Utility.strMidiCacheFolderPath(dicData["songId"].ToString())))
                     throw new Exception("Midi File does not exist!");
                 {
-                    // SUCCESS is added before playback starts. If execute throws, the catch adds
-                    // code again and Add throws an ArgumentException out of this method.
+                    // SUCCESS is added before playback starts. If execute throws, the catch
+                    // replaces it with the error.
                     returnData.Add("message", "SUCCESS");
                     returnData.Add("code", 0);
                 }
@@ -46,8 +46,9 @@ namespace FenviRen.Flows
             catch (Exception ex)
             {
                 // The error text is used as the key, with FAILED as its value.
-                returnData.Add(ex.Message, "FAILED");
-                returnData.Add("code", -1);
+                returnData.Remove("message");
+                returnData[ex.Message] = "FAILED";
+                returnData["code"] = -1;
                 LoggerManager.logInfo(ex.Message);
             }
 

@@ -48,14 +48,14 @@ namespace FenviRen.Flows
 
 				// Reported as 1 only when a device with a non-blank name is selected.
 				returnData["isSetDevice"] = isSetDevice ? 1 : 0;
-                returnData["message"] = "SUCCESS";
-                returnData["code"] = 0;
+                // A failed preparation keeps its code -1.
+                if (Convert.ToInt32(returnData["code"]) == 0) returnData["message"] = "SUCCESS";
             }
             catch (Exception e)
             {
                 LoggerManager.logInfo(e.Message);
                 returnData["message"] = "MIDI DID NOT SAVED";
-                returnData["code"] = 0;
+                returnData["code"] = -1;
             }
             
             return returnData;

@@ -26,17 +26,17 @@ namespace FenviRen.Flows
             try
             {
                 checkFileNamePart(jsonData["id"].ToString());
-                if (File.Exists(Utility.Utility.strMidiCacheFolderPath(jsonData["id"].ToString())))
-                {
-                    // The old file is removed before decoding; invalid base64 or a failed scan
-                    // then leaves no cached file.
-                    File.Delete(Utility.Utility.strMidiCacheFolderPath(jsonData["id"].ToString()));
-                }
                 // decode base64 to bytes
                 byte[] decoded = Convert.FromBase64String(jsonData["midiFile"].ToString());
 
                 // Scanning before writing means a file that fails to scan is never saved.
                 MidiInfoResult midiInfoResult = MidiInfoScanner.Scan(decoded);
+                if (File.Exists(Utility.Utility.strMidiCacheFolderPath(jsonData["id"].ToString())))
+                {
+                    // The old file is removed only after decoding and the scan, so invalid base64
+                    // or a failed scan keeps it.
+                    File.Delete(Utility.Utility.strMidiCacheFolderPath(jsonData["id"].ToString()));
+                }
 
                 byte[] encryptedMidi = Utility.Utility.Encrypt(decoded, pwd);
                 File.WriteAllBytes(Utility.Utility.strMidiCacheFolderPath(jsonData["id"].ToString()), encryptedMidi);

@@ -19,7 +19,7 @@ namespace FenviRen.Flows
                 Dictionary<object, object> dicData = (Dictionary<object, object>)data;
                 
                 // Both notes must be JSON objects with pitch and octave. Any parse error is
-                // returned as the message with code 0.
+                // returned as the message with code -1.
                 var objLowestNote = JsonConvert.DeserializeObject<NoteObject>(dicData["LowestNote"].ToString());
                 var objHighestNote = JsonConvert.DeserializeObject<NoteObject>(dicData["HighestNote"].ToString());
 
@@ -53,7 +53,7 @@ namespace FenviRen.Flows
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", ex.Message);
-                returnData.Add("code", 0);
+                returnData.Add("code", -1);
             }
 
             return returnData;

@@ -32,8 +32,10 @@ namespace FenviRen.Flows
                     response.Add("code", 15);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                response.Add("message", e.Message);
+                response.Add("code", -1);
             }
             return response;
         }

@@ -25,6 +25,7 @@ namespace FenviRen.Flows
             LoggerManager.logInfo("Stop playing piano..");
             Dictionary<object, object> response = new Dictionary<object, object>();
             ArrayList arrEventList = new ArrayList();
+            bool isStopping = false;
             try
             {
                 // Stop any audio (stems) playback if running and cancel pending
@@ -38,12 +39,13 @@ namespace FenviRen.Flows
                 MetronomePlayer.IsCancelled = true;
 
                 // A second stop arriving while one is in progress fails here; isWaitingToStop is
-                // reset after the catch, so the flag never stays set.
+                // reset after the catch by the stop that set it, so the flag never stays set.
                 if (FenviRenFlow.isWaitingToStop)
                 {
                     throw new Exception("Application is waiting to stop!");
                 }
                 FenviRenFlow.isWaitingToStop = true;
+                isStopping = true;
                 PlaySongLogic.RequestStop();
                 // The loop polls every 5 ms and gives up after 101 polls, so the wait is bounded
                 // near 500 ms even if isStopMusic never turns true.
@@ -97,10 +99,9 @@ namespace FenviRen.Flows
                 LoggerManager.logInfo(e.Message);
                 response.Add("eventList", arrEventList);
                 response.Add("message", e.Message);
-                // Failures also report code 0; only the message tells them apart from success.
-                response.Add("code", 0);
+                response.Add("code", -1);
             }
-            FenviRenFlow.isWaitingToStop = false;
+            if (isStopping) FenviRenFlow.isWaitingToStop = false;
             return response;
         }
     }

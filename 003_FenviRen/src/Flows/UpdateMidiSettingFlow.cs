@@ -19,19 +19,20 @@ namespace FenviRen.Flows
             Dictionary<object, object> response = new Dictionary<object, object>();
             try
             {
-                // The global flag changes before the user lookup, so it stays changed even when
-                // the lookup or update then fails.
-                FenviRenFlow.isPlayMidiMessage = Convert.ToBoolean(input["speakerPc"]);
+                // The global flag changes only after the user is saved, so a failed lookup or
+                // update leaves it as it was.
+                bool speakerPc = Convert.ToBoolean(input["speakerPc"]);
                 User user = UserHelper.getUserByID(requestData.clientID);
                 if (user == null)
                     throw new Exception("Please re-login to renew your session. Thanks.");
-                user.speakerPc = FenviRenFlow.isPlayMidiMessage;
+                user.speakerPc = speakerPc;
                 user.speakerPcVelocity = input["virtualPianoSoundVolume"].ToString();
                 // A failed update throws an exception with the default message, which becomes the
                 // response message with code -1.
                 if (!UserHelper.updateUser(user))
                     throw new Exception();
                 // currentUser is replaced only after the database write succeeds.
+                FenviRenFlow.isPlayMidiMessage = speakerPc;
                 FenviRenFlow.currentUser = user;
                 response.Add("message", "SUCCESS");
                 response.Add("code", 0);

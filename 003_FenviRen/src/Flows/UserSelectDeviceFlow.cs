@@ -15,7 +15,7 @@ namespace FenviRen.Flows
         public override Object process(Object data, String socketSessionID, BaseRequestJSonObject requestData)
         {
             // A missing deviceName key throws KeyNotFoundException, which is reported as a save
-            // failure with code 0.
+            // failure with code -1.
             Dictionary<object, object> jsonData = (Dictionary<object, object>)data;
             Dictionary<object, object> response = new Dictionary<object, object>();
             try
@@ -30,7 +30,7 @@ namespace FenviRen.Flows
             {
                 LoggerManager.logInfo(e.Message);
                 response.Add("message", "MIDI DID NOT SAVED");
-                response.Add("code", 0);
+                response.Add("code", -1);
             }
             return response;
         }

@@ -59,8 +59,8 @@ namespace FenviRen.Midi
                     _chanPtrsAddr = _hPtrs.AddrOfPinnedObject();
                 }
 
-                // The synth is created once; a second Init does not apply a new sample rate to an
-                // existing synth, only to WaveFormat.
+                // The synth is created once; a second Init gives an existing synth the new sample
+                // rate.
                 if (_synth == IntPtr.Zero)
                 {
                     _synth = SfizzNative.sfizz_create_synth();
@@ -68,6 +68,7 @@ namespace FenviRen.Midi
                     SfizzNative.sfizz_set_sample_rate(_synth, sampleRate);
                     SfizzNative.sfizz_set_samples_per_block(_synth, MAX_BLOCK);
                 }
+                else SfizzNative.sfizz_set_sample_rate(_synth, sampleRate);
 
                 // Reloading is skipped for the same path; a failed load clears _loadedPath so the
                 // next call with the same path tries again.
@@ -157,6 +158,8 @@ namespace FenviRen.Midi
                 if (_hPtrs.IsAllocated) _hPtrs.Free();
                 if (_hL.IsAllocated) _hL.Free();
                 if (_hR.IsAllocated) _hR.Free();
+                // Without pins the buffers are dropped, so a later Init makes and pins new ones.
+                _tmpL = _tmpR = null;
             }
         }
     }

@@ -113,19 +113,26 @@ namespace FenviRen.Midi
         {
             try
             {
-                // Any failure, such as a missing file or a duplicate songNO already in the
-                // collection, stops the loop, leaving the sounds before it loaded.
+                // A failure, such as a missing file or a duplicate songNO already in the
+                // collection, skips that sound only; the rest still load.
                 var listCountOffSoundItems = loadCountOffWavFiles();
                 for (var i = 0; i < listCountOffSoundItems.Count; i++)
                 {
-                    var _countOffSound = listCountOffSoundItems[i];
-                    var _countOffPath = Utility.Utility.strWavFilesCacheFolderPath(_countOffSound.songName);
-                    ISoundSource _soundSource = FenviRenFlow.engine.AddSoundSourceFromFile(_countOffPath);
-                    // The irrKlang sound source and the PCM cache are both keyed by songNO, so
-                    // each number must be unique across the list.
-                    SongObject.countOffSoundCollection.Add(_countOffSound.songNO, _soundSource);
-                    // Cache sẵn PCM của âm countoff lúc load.
-                    CountOffPcmCache.Load(_countOffSound.songNO, _countOffPath);
+                    try
+                    {
+                        var _countOffSound = listCountOffSoundItems[i];
+                        var _countOffPath = Utility.Utility.strWavFilesCacheFolderPath(_countOffSound.songName);
+                        ISoundSource _soundSource = FenviRenFlow.engine.AddSoundSourceFromFile(_countOffPath);
+                        // The irrKlang sound source and the PCM cache are both keyed by songNO, so
+                        // each number must be unique across the list.
+                        SongObject.countOffSoundCollection.Add(_countOffSound.songNO, _soundSource);
+                        // Cache sẵn PCM của âm countoff lúc load.
+                        CountOffPcmCache.Load(_countOffSound.songNO, _countOffPath);
+                    }
+                    catch (Exception e)
+                    {
+                        LoggerManager.logInfo(e.Message);
+                    }
                 }
             }
             catch (Exception e)

@@ -496,7 +496,7 @@ namespace FenviRen.Midi
         {
             if (monitoring)
             {
-                midiDeviceIn.Stop();
+                midiDeviceIn?.Stop();
                 monitoring = false;
                 LoggerManager.logInfo("StopMonitoring");
             }

@@ -3,6 +3,7 @@ using NAudio.Wave;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace FenviRen.Midi
@@ -454,16 +455,9 @@ namespace FenviRen.Midi
             }
 
             StEvent[] arr = (StEvent[])list.ToArray(typeof(StEvent));
-            // Array.Sort is not stable, so ties at the same sample are ordered by EventRank rather
-            // than by input order.
-            Array.Sort(arr, delegate(StEvent a, StEvent b)
-            {
-                int c = a.Sample.CompareTo(b.Sample);
-                if (c != 0) return c;
-                int ra = EventRank(a), rb = EventRank(b);
-                return ra.CompareTo(rb);
-            });
-            return arr;
+            // OrderBy is stable, so ties at the same sample are ordered by EventRank and then keep
+            // their input order; a selector stays ahead of the message it selects for.
+            return arr.OrderBy(e => e.Sample).ThenBy(EventRank).ToArray();
         }
 
         private static int EventRank(StEvent e)

@@ -128,11 +128,9 @@ namespace FenviRen.Process
                         }
                         catch (Exception ex)
                         {
+                            // A missing or bad listCountOffTime falls back to the tick spacing.
                             SongObject.totalCountOffTime = SongObject.listCountOff.Count * SongObject.playTickSpacing;
-                            // This rethrow is caught by the outer handler, so a bad
-                            // listCountOffTime fails the whole prepare, and the fallback total set
-                            // on the line above is never used.
-                            throw new Exception("Load count off fail!");
+                            LoggerManager.logInfo("Load count off fail! " + ex.Message);
                         }
 
                         prepareCountOff();

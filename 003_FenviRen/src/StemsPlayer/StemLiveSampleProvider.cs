@@ -128,6 +128,8 @@ namespace FenviRen.StemsPlayer {
 			if (endFrame < startFrame) endFrame = _srcFrames;
 			_readCursor = startFrame;
 			_endFrame = endFrame;
+			// An empty section has nothing to feed, so the stream ends at once.
+			_sourceDrained = startFrame >= endFrame;
 
 			_st = new SoundTouchProcessor {
 				SampleRate = _srcRate,

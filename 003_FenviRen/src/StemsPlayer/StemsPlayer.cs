@@ -333,8 +333,8 @@ namespace FenviRen.StemsPlayer
                 // stays running between plays instead of stopping.
                 _mixer = new MixingSampleProvider(_mixerFormat) { ReadFully = true };
                 Logger.Log("[StemsPlayer] Mixer created: " + _mixerFormat);
-                var enumerator = new MMDeviceEnumerator();
-                var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                MMDevice device;
+                using (var enumerator = new MMDeviceEnumerator()) device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                 Logger.Log("[StemsPlayer] Audio device: " + device.FriendlyName);
                 // Shared mode with event sync and 20 ms latency; the same settings are used
                 // wherever the output is rebuilt.
@@ -348,6 +348,7 @@ namespace FenviRen.StemsPlayer
             }
             catch (Exception ex)
             {
+                _wasapi = null;
                 Logger.Log("[StemsPlayer] WASAPI init failed: " + ex.GetType().Name + " - " + ex.Message);
                 Logger.Log("[StemsPlayer] " + ex.StackTrace);
                 LoggerManager.logInfo("[StemsPlayer] WASAPI init failed: " + ex.GetType().Name + " - " + ex.Message);
@@ -404,8 +405,8 @@ namespace FenviRen.StemsPlayer
                     _wasapi.Stop(); _wasapi.Dispose(); _wasapi = null;
                 }
                 _mixer = new MixingSampleProvider(_mixerFormat) { ReadFully = true };
-                var enumerator = new MMDeviceEnumerator();
-                var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                MMDevice device;
+                using (var enumerator = new MMDeviceEnumerator()) device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                 _wasapi = new WasapiOut(device, AudioClientShareMode.Shared, true, 20);
                 _wasapi.PlaybackStopped += OnWasapiStopped;
                 _activeDeviceId = device.ID;
@@ -442,6 +443,8 @@ namespace FenviRen.StemsPlayer
             if (CancelPending || _generation != gen)
             {
                 Logger.Log($"[StemsPlayer] Play cancelled/superseded (gen={_generation} myGen={gen})");
+                // A newer call owns the flag and the primed stems.
+                if (_generation != gen) return;
                 CancelPending = false;
                 if (_useSoundTouchLive) CleanupLive(); // tránh mix các stem đã prime nếu bị cancel
                 return;
@@ -474,6 +477,7 @@ namespace FenviRen.StemsPlayer
             if (CancelPending || _generation != gen)
             {
                 Logger.Log($"[StemsPlayer] Play segment cancelled/superseded (gen={_generation} myGen={gen})");
+                if (_generation != gen) return;
                 CancelPending = false;
                 if (_useSoundTouchLive) CleanupLive(); // tránh mix các stem đã prime nếu bị cancel
                 return;
@@ -588,8 +592,8 @@ namespace FenviRen.StemsPlayer
                     _wasapi.Stop(); _wasapi.Dispose(); _wasapi = null;
                     _deviceDirty = false;
                     _mixer = new MixingSampleProvider(_mixerFormat) { ReadFully = true };
-                    var enumerator = new MMDeviceEnumerator();
-                    var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    MMDevice device;
+                    using (var enumerator = new MMDeviceEnumerator()) device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     _wasapi = new WasapiOut(device, AudioClientShareMode.Shared, true, 20);
                     _wasapi.PlaybackStopped += OnWasapiStopped;
                     _activeDeviceId = device.ID;
@@ -597,7 +601,7 @@ namespace FenviRen.StemsPlayer
                     _wasapi.Play();
                     Logger.Log("[StemsPlayer] Stop: WASAPI flushed and restarted");
                 }
-                catch (Exception ex) { Logger.Log("[StemsPlayer] Stop: WASAPI flush failed: " + ex.Message); }
+                catch (Exception ex) { _wasapi = null; Logger.Log("[StemsPlayer] Stop: WASAPI flush failed: " + ex.Message); }
             }
 
             // After the flush, positions go back to zero; the player is ready only if tracks exist
@@ -623,8 +627,8 @@ namespace FenviRen.StemsPlayer
                     }
                     _deviceDirty = false;
                     _mixer = new MixingSampleProvider(_mixerFormat) { ReadFully = true };
-                    var enumerator = new MMDeviceEnumerator();
-                    var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                    MMDevice device;
+                    using (var enumerator = new MMDeviceEnumerator()) device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
                     _wasapi = new WasapiOut(device, AudioClientShareMode.Shared, true, 20);
                     _wasapi.PlaybackStopped += OnWasapiStopped;
                     _activeDeviceId = device.ID;
@@ -632,7 +636,7 @@ namespace FenviRen.StemsPlayer
                     _wasapi.Play();
                     Logger.Log("[StemsPlayer] Reschedule: WASAPI restarted clean");
                 }
-                catch (Exception ex) { Logger.Log("[StemsPlayer] Reschedule WASAPI lỗi: " + ex.Message); }
+                catch (Exception ex) { _wasapi = null; Logger.Log("[StemsPlayer] Reschedule WASAPI lỗi: " + ex.Message); }
             }
             lock (_lock) { foreach (var t in _tracks) t.PlayPosition = 0; IsReady = _tracks.Count > 0 && _wasapi != null; }
             Logger.Log("[StemsPlayer] Reschedule done - isReady=" + IsReady + " tracks=" + _tracks.Count);
@@ -880,8 +884,9 @@ namespace FenviRen.StemsPlayer
         }
         private void SetupLiveForPlay(double startSec, double endSec)
         {
-            // Stop worker cũ trước khi dispose stems để tránh dispose play giữa lúc worker dùng.
-            StopStWorker();
+            // Stop worker cũ trước khi dispose stems để tránh dispose play giữa lúc worker dùng;
+            // stems from an earlier play are taken out of the mixer and released.
+            CleanupLive();
             List<StemTrack> tracksCopy;
             lock (_lock) { tracksCopy = _tracks.ToList(); }
 
