@@ -97,7 +97,7 @@ namespace FenviRen.Midi
                 SongObject.countOffSoundCollectionFrontEnd.Add("fourteenSound", 14);
                 SongObject.countOffSoundCollectionFrontEnd.Add("fifteenSound", 15);
                 SongObject.countOffSoundCollectionFrontEnd.Add("sixteenSound", 16);
-                // Keys 25 to 27 line up with the songNO values in loadCountOffWavFiles; the two
+                // Keys 25 to 27 line up with the soundNO values in loadCountOffWavFiles; the two
                 // tables must stay in step.
                 SongObject.countOffSoundCollectionFrontEnd.Add("metronomeSound", 25);
                 SongObject.countOffSoundCollectionFrontEnd.Add("setSound", 26);
@@ -113,7 +113,7 @@ namespace FenviRen.Midi
         {
             try
             {
-                // A failure, such as a missing file or a duplicate songNO already in the
+                // A failure, such as a missing file or a duplicate soundNO already in the
                 // collection, skips that sound only; the rest still load.
                 var listCountOffSoundItems = loadCountOffWavFiles();
                 for (var i = 0; i < listCountOffSoundItems.Count; i++)
@@ -121,13 +121,13 @@ namespace FenviRen.Midi
                     try
                     {
                         var _countOffSound = listCountOffSoundItems[i];
-                        var _countOffPath = Utility.Utility.strWavFilesCacheFolderPath(_countOffSound.songName);
+                        var _countOffPath = Utility.Utility.strWavFilesCacheFolderPath(_countOffSound.soundName);
                         ISoundSource _soundSource = FenviRenFlow.engine.AddSoundSourceFromFile(_countOffPath);
-                        // The irrKlang sound source and the PCM cache are both keyed by songNO, so
+                        // The irrKlang sound source and the PCM cache are both keyed by soundNO, so
                         // each number must be unique across the list.
-                        SongObject.countOffSoundCollection.Add(_countOffSound.songNO, _soundSource);
+                        SongObject.countOffSoundCollection.Add(_countOffSound.soundNO, _soundSource);
                         // Cache sẵn PCM của âm countoff lúc load.
-                        CountOffPcmCache.Load(_countOffSound.songNO, _countOffPath);
+                        CountOffPcmCache.Load(_countOffSound.soundNO, _countOffPath);
                     }
                     catch (Exception e)
                     {
@@ -142,32 +142,32 @@ namespace FenviRen.Midi
         }
 
         /// <summary>
-        /// songName is the file name passed to the cache folder path, not a song title; number 25
-        /// maps to the hihat used as the metronome click.
+        /// soundName is the file name passed to the count-off folder path; number 25 maps to the
+        /// hihat used as the metronome click.
         /// </summary>
-        public static List<sountOffSound> loadCountOffWavFiles()
+        public static List<CountOffSound> loadCountOffWavFiles()
         {
-            List<sountOffSound> listCountOffSoundItems = new List<sountOffSound>() {
+            List<CountOffSound> listCountOffSoundItems = new List<CountOffSound>() {
 
-                new sountOffSound() { songNO = 1, songName = "one" },
-                new sountOffSound() { songNO = 2, songName = "two" },
-                new sountOffSound() { songNO = 3, songName = "three" },
-                new sountOffSound() { songNO = 4, songName = "four" },
-                new sountOffSound() { songNO = 5, songName = "five" },
-                new sountOffSound() { songNO = 6, songName = "six" },
-                new sountOffSound() { songNO = 7, songName = "seven" },
-                new sountOffSound() { songNO = 8, songName = "eight" },
-                new sountOffSound() { songNO = 9, songName = "nine" },
-                new sountOffSound() { songNO = 10, songName = "ten" },
-                new sountOffSound() { songNO = 11, songName = "eleven" },
-                new sountOffSound() { songNO = 12, songName = "twelve" },
-                new sountOffSound() { songNO = 13, songName = "thirteen" },
-                new sountOffSound() { songNO = 14, songName = "fourteen" },
-                new sountOffSound() { songNO = 15, songName = "fifteen" },
-                new sountOffSound() { songNO = 16, songName = "sixteen" },
-                new sountOffSound() { songNO = 25, songName = "_hihat_short_loud" },
-                new sountOffSound() { songNO = 26, songName = "set" },
-                new sountOffSound() { songNO = 27, songName = "go" },
+                new CountOffSound() { soundNO = 1, soundName = "one" },
+                new CountOffSound() { soundNO = 2, soundName = "two" },
+                new CountOffSound() { soundNO = 3, soundName = "three" },
+                new CountOffSound() { soundNO = 4, soundName = "four" },
+                new CountOffSound() { soundNO = 5, soundName = "five" },
+                new CountOffSound() { soundNO = 6, soundName = "six" },
+                new CountOffSound() { soundNO = 7, soundName = "seven" },
+                new CountOffSound() { soundNO = 8, soundName = "eight" },
+                new CountOffSound() { soundNO = 9, soundName = "nine" },
+                new CountOffSound() { soundNO = 10, soundName = "ten" },
+                new CountOffSound() { soundNO = 11, soundName = "eleven" },
+                new CountOffSound() { soundNO = 12, soundName = "twelve" },
+                new CountOffSound() { soundNO = 13, soundName = "thirteen" },
+                new CountOffSound() { soundNO = 14, soundName = "fourteen" },
+                new CountOffSound() { soundNO = 15, soundName = "fifteen" },
+                new CountOffSound() { soundNO = 16, soundName = "sixteen" },
+                new CountOffSound() { soundNO = 25, soundName = "_hihat_short_loud" },
+                new CountOffSound() { soundNO = 26, soundName = "set" },
+                new CountOffSound() { soundNO = 27, soundName = "go" },
             };
             return listCountOffSoundItems;
         }

@@ -3,9 +3,9 @@ namespace FenviRen.Global_Object
     /// <summary>
     /// Pairs a sound number with its name.
     /// </summary>
-    public struct sountOffSound
+    public struct CountOffSound
     {
-        public int songNO;
-        public string songName;
+        public int soundNO;
+        public string soundName;
     }
 }
