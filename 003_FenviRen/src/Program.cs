@@ -47,7 +47,7 @@ namespace FenviRen
             db.CreateTable<Installation>();
             db.CreateTable<PracticeMinutes>();
 
-            MidiMonitoring.StartListenMidiDiveInput();
+            MidiMonitoring.StartListenMidiDeviceInput();
             AudioDiagnostic.Run();
             MidiLatencyAnalyzer.Measure();
 

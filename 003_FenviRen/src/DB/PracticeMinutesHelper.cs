@@ -40,11 +40,11 @@ namespace FenviRen.DB
         /// <summary>
         /// Succeeds only when exactly one row was inserted.
         /// </summary>
-        public static bool insertNewPracticeMinute(PracticeMinutes pratice)
+        public static bool insertNewPracticeMinute(PracticeMinutes practice)
         {
             try
             {
-                int temp = DBConnection.Instance.Insert(pratice);
+                int temp = DBConnection.Instance.Insert(practice);
                 
                 if (temp == 1)
                 {

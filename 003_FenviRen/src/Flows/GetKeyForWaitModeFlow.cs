@@ -17,7 +17,7 @@ namespace FenviRen.Flows
             Dictionary<object, object> dicData = (Dictionary<object, object>)data;
             Dictionary<object, object> returnData = new Dictionary<object, object>();
             
-            ArrayList listActivetedNode = new ArrayList();
+            ArrayList listActivatedNode = new ArrayList();
             
             returnData.Add("message", "CONNECTED");
             returnData.Add("code", 00);

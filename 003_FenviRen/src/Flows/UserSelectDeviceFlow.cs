@@ -22,7 +22,7 @@ namespace FenviRen.Flows
             {
                 MidiDevice device = new MidiDevice();
                 device.deviceName = jsonData["deviceName"].ToString();
-                MidiInOut.updateActivetDevice(device);
+                MidiInOut.updateActiveDevice(device);
                 response.Add("message", "SUCCESS");
                 response.Add("code", 0);
             }

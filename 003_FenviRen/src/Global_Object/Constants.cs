@@ -35,7 +35,7 @@ namespace FenviRen.Global_Object
         public const int goSound = 0x1b;
         public const string HIGHEST_NOTE = "HighestNote";
         public const string ID = "id";
-        public const string INSTALATION_ID = "installationId";
+        public const string INSTALLATION_ID = "installationId";
         public const string IS_SET_DEVICE = "isSetDevice";
         public const string IS_SPEAKER = "speakerPc";
         public const string ISNOTEON = "isNoteOn";
@@ -61,7 +61,7 @@ namespace FenviRen.Global_Object
         public const int PLAYMIDI = 2;
         public const string PLUGIN_VERSION_VALUE = "0.0.12.3";
         public const string PLUGINVERSION = "pluginVersion";
-        public const int PREAPREPLAYINGDATA = 6;
+        public const int PREPAREPLAYINGDATA = 6;
         public const string PREDICT = "predict";
         public const string PREPARE_DATA_SUCCESS = "PREPARE DATA SUCCESS";
         public const string REDNOTE = "rednote";

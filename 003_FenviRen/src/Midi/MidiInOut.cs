@@ -262,7 +262,7 @@ namespace FenviRen.Midi
         /// Makes the given device current and marks it latest in storage, inserting a record if its
         /// name is new. Storage errors are logged and never undo the in-memory choice.
         /// </summary>
-        public static void updateActivetDevice(MidiDevice device)
+        public static void updateActiveDevice(MidiDevice device)
         {
             FenviRenFlow.currentMidiDevice = device;
             try
@@ -322,12 +322,12 @@ namespace FenviRen.Midi
                     return;
                 if (e.MidiEvent.CommandCode == MidiCommandCode.NoteOn)
                 {
-                    NoteEvent noteEvet = ((NoteEvent)e.MidiEvent);
+                    NoteEvent noteEvent = (NoteEvent)e.MidiEvent;
                     try
                     {
                         // A NoteOn with velocity 0 is a release by MIDI convention, so it is
                         // handled the same way as NoteOff.
-                        if (noteEvet.Velocity > 0)
+                        if (noteEvent.Velocity > 0)
                         {
                             try
                             {
@@ -341,7 +341,7 @@ namespace FenviRen.Midi
                             {
                                 try
                                 {
-                                    LivePiano.Shared.NoteOn(noteEvet.NoteNumber, noteEvet.Velocity);
+                                    LivePiano.Shared.NoteOn(noteEvent.NoteNumber, noteEvent.Velocity);
                                 }
                                 catch (System.Exception ex5)
                                 {
@@ -355,7 +355,7 @@ namespace FenviRen.Midi
                                 // instead.
                                 FenviRen.Utility.Utility.clearListMidiEvents();
                                 MidiEvent midiEvent = new MidiEvent();
-                                midiEvent.note = noteEvet;
+                                midiEvent.note = noteEvent;
                                 lock (FenviRenFlow.listMidiEvents)
                                 {
                                     FenviRenFlow.listMidiEvents.Add(midiEvent);
@@ -363,12 +363,12 @@ namespace FenviRen.Midi
                             }
                             if (FenviRenFlow.APP_STATE == 5)
                             {
-                                sendDataToSocketClient(noteEvet, 1);
+                                sendDataToSocketClient(noteEvent, 1);
                             }
                             if (FenviRenFlow.APP_STATE == 2)
                             {
                                 MidiEvent midiEvent = new MidiEvent();
-                                midiEvent.note = noteEvet;
+                                midiEvent.note = noteEvent;
                                 // Milliseconds since baseTime. The int cast limits this to about
                                 // 24 days of uptime from baseTime.
                                 midiEvent.pressTime = (int)(System.DateTime.UtcNow - FenviRenFlow.baseTime).TotalMilliseconds;
@@ -379,20 +379,20 @@ namespace FenviRen.Midi
                             }
                             if (FenviRenFlow.APP_STATE == 4)
                             {
-                                sendDataToSocketClient(noteEvet, 1);
+                                sendDataToSocketClient(noteEvent, 1);
                             }
                         }
                         else
                         {
-                            System.Console.WriteLine("Note OFF: " + noteEvet.NoteNumber.ToString());
+                            System.Console.WriteLine("Note OFF: " + noteEvent.NoteNumber.ToString());
                             try
                             {
-                                LivePiano.Shared.NoteOff(noteEvet.NoteNumber);
+                                LivePiano.Shared.NoteOff(noteEvent.NoteNumber);
                             }
                             catch { }
                             if (FenviRenFlow.APP_STATE == 4)
                             {
-                                sendDataToSocketClient(noteEvet, 0);
+                                sendDataToSocketClient(noteEvent, 0);
                             }
                         }
                     }
@@ -405,16 +405,16 @@ namespace FenviRen.Midi
                 // code, so at most one branch runs.
                 if (e.MidiEvent.CommandCode == MidiCommandCode.NoteOff)
                 {
-                    NoteEvent noteEvet = ((NoteEvent)e.MidiEvent);
+                    NoteEvent noteEvent = (NoteEvent)e.MidiEvent;
                     try
                     {
-                        LivePiano.Shared.NoteOff(noteEvet.NoteNumber);
+                        LivePiano.Shared.NoteOff(noteEvent.NoteNumber);
                     }
                     catch { }
-                    System.Console.WriteLine("Note OFF: " + noteEvet.NoteNumber.ToString());
+                    System.Console.WriteLine("Note OFF: " + noteEvent.NoteNumber.ToString());
                     if (FenviRenFlow.APP_STATE == 4)
                     {
-                        sendDataToSocketClient(noteEvet, 0);
+                        sendDataToSocketClient(noteEvent, 0);
                     }
                 }
             }

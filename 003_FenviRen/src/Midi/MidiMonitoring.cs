@@ -25,7 +25,7 @@ namespace FenviRen.Midi
         /// Starts a worker whose DoWork loops forever, so RunWorkerCompleted runs only if the loop
         /// ends by an exception that escapes its catch.
         /// </summary>
-        public static void StartListenMidiDiveInput()
+        public static void StartListenMidiDeviceInput()
         {
             MidiInOut midiInOut = new MidiInOut();
 
