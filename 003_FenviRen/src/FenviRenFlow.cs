@@ -74,7 +74,7 @@ namespace FenviRen
                 {
                     // Looked up before the method checks so both special cases below run even when
                     // the method ID has no flow registered.
-                    IBaseFlow serviceConnection = Global_Object.Flows.Instance[requestData.methodName];
+                    IBaseFlow flow = Global_Object.Flows.Instance[requestData.methodName];
                     // Method 45 with fewer than two sessions resets keep-alive session, token and
                     // APP_STATE to their defaults; with two or more sessions the shared state is
                     // left alone.
@@ -95,8 +95,8 @@ namespace FenviRen
                     // Only a successful process call gets a reply, always with code 0 and
                     // "SUCCESS"; exceptions from process or from an unknown ID are logged and the
                     // browser gets no response.
-                    if (serviceConnection != null)
-                        composeResponseMessage(serviceConnection.process(requestData.data, this.ID, requestData), 0, "SUCCESS", requestData);
+                    if (flow != null)
+                        composeResponseMessage(flow.process(requestData.data, this.ID, requestData), 0, "SUCCESS", requestData);
                     else
                     {
                         LoggerManager.logInfo("Invalid method ID = " + requestData.methodName);

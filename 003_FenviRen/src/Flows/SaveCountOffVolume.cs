@@ -18,14 +18,14 @@ namespace FenviRen.Flows
             {
                 // Stores the raw value only. No upper bound is applied and no player is updated
                 // here. A missing key or non-number text gives code -1.
-                int channel = int.Parse(dicData["countOffVolume"].ToString());
-                if (channel < 0)
+                int volume = int.Parse(dicData["countOffVolume"].ToString());
+                if (volume < 0)
                 {
                     throw new Exception("Metronome volume cannot be negative");
                 }
 
                 // Stored on the 0 to 100 scale that the other volumes use.
-                SongObject.volumeCountOff = channel;
+                SongObject.volumeCountOff = volume;
                 returnData.Add("message", "SUCCESS");
                 returnData.Add("code", 0);
             }

@@ -18,13 +18,13 @@ namespace FenviRen.Flows
             {
                 // Values above 100 are accepted, so the player can receive more than 1.0. For
                 // example, 150 becomes 1.5.
-                int channel = int.Parse(dicData["metronomeVolume"].ToString());
-                if (channel < 0)
+                int volume = int.Parse(dicData["metronomeVolume"].ToString());
+                if (volume < 0)
                 {
                     throw new Exception("Metronome volume cannot be negative");
                 }
 
-                SongObject.metronomeVolume = channel;
+                SongObject.metronomeVolume = volume;
                 
                 // The metronome player takes a 0 to 1 value, so the stored percentage is divided
                 // by 100. For example, 60 becomes 0.6.

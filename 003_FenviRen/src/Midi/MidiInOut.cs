@@ -157,16 +157,16 @@ namespace FenviRen.Midi
                 {
                     // The outer loop runs over the devices present now and the inner one over
                     // stored records. Among several present devices, the earlier index wins.
-                    foreach (FenviRen.DB.Device device2 in allDevices)
+                    foreach (FenviRen.DB.Device storedDevice in allDevices)
                     {
-                        if (device2.deviceName == device.deviceName && device2.isLatest)
+                        if (storedDevice.deviceName == device.deviceName && storedDevice.isLatest)
                         {
                             FenviRenFlow.currentMidiDevice = device;
                             try
                             {
                                 // The stored note range is kept as text. Text that does not parse
                                 // becomes 0 instead of aborting the choice.
-                                FenviRenFlow.currentMidiDevice.lowestNote = int.Parse(device2.lowestNote);
+                                FenviRenFlow.currentMidiDevice.lowestNote = int.Parse(storedDevice.lowestNote);
                             }
                             catch (System.Exception)
                             {
@@ -175,7 +175,7 @@ namespace FenviRen.Midi
 
                             try
                             {
-                                FenviRenFlow.currentMidiDevice.highestNote = int.Parse(device2.highestNote);
+                                FenviRenFlow.currentMidiDevice.highestNote = int.Parse(storedDevice.highestNote);
                             }
                             catch (System.Exception)
                             {
@@ -189,9 +189,9 @@ namespace FenviRen.Midi
                 // not found -> set curren device and is latest
                 foreach (MidiDevice device in FenviRenFlow.listDevices)
                 {
-                    foreach (FenviRen.DB.Device device2 in allDevices)
+                    foreach (FenviRen.DB.Device storedDevice in allDevices)
                     {
-                        if (device2.deviceName == device.deviceName)
+                        if (storedDevice.deviceName == device.deviceName)
                         {
                             try
                             {
@@ -199,8 +199,8 @@ namespace FenviRen.Midi
                                 // before this one is set. A database failure here still lets the
                                 // device be chosen.
                                 FenviRen.DB.DeviceHelper.resetIsLatest();
-                                device2.isLatest = true;
-                                FenviRen.DB.DeviceHelper.updateDevice(device2);
+                                storedDevice.isLatest = true;
+                                FenviRen.DB.DeviceHelper.updateDevice(storedDevice);
                             }
                             catch (System.Exception)
                             {
@@ -209,7 +209,7 @@ namespace FenviRen.Midi
                             FenviRenFlow.currentMidiDevice = device;
                             try
                             {
-                                FenviRenFlow.currentMidiDevice.lowestNote = int.Parse(device2.lowestNote);
+                                FenviRenFlow.currentMidiDevice.lowestNote = int.Parse(storedDevice.lowestNote);
                             }
                             catch (System.Exception)
                             {
@@ -218,7 +218,7 @@ namespace FenviRen.Midi
 
                             try
                             {
-                                FenviRenFlow.currentMidiDevice.highestNote = int.Parse(device2.highestNote);
+                                FenviRenFlow.currentMidiDevice.highestNote = int.Parse(storedDevice.highestNote);
                             }
                             catch (System.Exception)
                             {
@@ -269,15 +269,15 @@ namespace FenviRen.Midi
             {
                 System.Collections.ArrayList allDevices = FenviRen.DB.DeviceHelper.getAllDevices();
                  // not found -> set curren device and is latest
-                foreach (FenviRen.DB.Device device2 in allDevices)
+                foreach (FenviRen.DB.Device storedDevice in allDevices)
                 {
-                    if (device2.deviceName == device.deviceName)
+                    if (storedDevice.deviceName == device.deviceName)
                     {
                         try
                         {
                             FenviRen.DB.DeviceHelper.resetIsLatest();
-                            device2.isLatest = true;
-                            FenviRen.DB.DeviceHelper.updateDevice(device2);
+                            storedDevice.isLatest = true;
+                            FenviRen.DB.DeviceHelper.updateDevice(storedDevice);
                         }
                         catch (System.Exception e) 
                         {
@@ -298,9 +298,9 @@ namespace FenviRen.Midi
                     newDevice.isLatest = true;
                     FenviRen.DB.DeviceHelper.insertNewDevice(newDevice);
                 }
-                catch (System.Exception ex2)
+                catch (System.Exception ex)
                 {
-                    LoggerManager.logInfo(ex2.Message);
+                    LoggerManager.logInfo(ex.Message);
                 }
             }
             catch (System.Exception ex)
@@ -343,9 +343,9 @@ namespace FenviRen.Midi
                                 {
                                     LivePiano.Shared.NoteOn(noteEvent.NoteNumber, noteEvent.Velocity);
                                 }
-                                catch (System.Exception ex5)
+                                catch (System.Exception ex)
                                 {
-                                    LoggerManager.logInfo(ex5.Message);
+                                    LoggerManager.logInfo(ex.Message);
                                 }
                             }
                             if (FenviRenFlow.APP_STATE == 3)

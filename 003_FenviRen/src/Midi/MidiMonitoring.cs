@@ -330,8 +330,8 @@ namespace FenviRen.Midi
             // Logs any channel that had more note-ons than note-offs. Those notes would have been
             // left hanging.
             for (int i = 0; i < CHANNELS; i++) {
-                int dang = _dbgOn[i] - _dbgOff[i];
-                if (dang > 0) FenviRen.Midi.DbgSfizz.Push("STOP còn dư ch" + i + "=" + dang + " (on=" + _dbgOn[i] + " off=" + _dbgOff[i] + ")");
+                int hanging = _dbgOn[i] - _dbgOff[i];
+                if (hanging > 0) FenviRen.Midi.DbgSfizz.Push("STOP còn dư ch" + i + "=" + hanging + " (on=" + _dbgOn[i] + " off=" + _dbgOff[i] + ")");
             }
             for (int ch = 0; ch < CHANNELS; ch++)
             {
@@ -353,8 +353,8 @@ namespace FenviRen.Midi
         {
             lock (_loadLock) {
             for (int i = 0; i < CHANNELS; i++) {
-                int dang = _dbgOn[i] - _dbgOff[i];
-                if (dang > 0) FenviRen.Midi.DbgSfizz.Push("PLAY MỚI kế thừa dư ch" + i + "=" + dang);
+                int hanging = _dbgOn[i] - _dbgOff[i];
+                if (hanging > 0) FenviRen.Midi.DbgSfizz.Push("PLAY MỚI kế thừa dư ch" + i + "=" + hanging);
             }
             for (int ch = 0; ch < CHANNELS; ch++)
             {

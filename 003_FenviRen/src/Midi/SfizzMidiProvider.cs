@@ -93,8 +93,8 @@ namespace FenviRen.Midi
         /// Scratch left and right channel buffers shared by Prime (before the worker starts) and
         /// the worker; they must never be used from two threads at once.
         /// </summary>
-        private readonly float[] _sl = new float[MAX_CHUNK];
-        private readonly float[] _sr2 = new float[MAX_CHUNK];
+        private readonly float[] _scratchL = new float[MAX_CHUNK];
+        private readonly float[] _scratchR = new float[MAX_CHUNK];
 
         public SfizzMidiProvider(SfizzGmBank bank, StEvent[] events, int sampleRate, int masterVol0to100, bool muteDrums)
         {
@@ -165,7 +165,7 @@ namespace FenviRen.Midi
             while (space > 0 && _leadFramesRemaining > 0)
             {
                 int chunk = (int)Math.Min(Math.Min(space, _leadFramesRemaining), MAX_CHUNK);
-                Array.Clear(_sl, 0, chunk); Array.Clear(_sr2, 0, chunk); _ring.WriteFromMono(_sl, _sr2, chunk);
+                Array.Clear(_scratchL, 0, chunk); Array.Clear(_scratchR, 0, chunk); _ring.WriteFromMono(_scratchL, _scratchR, chunk);
                 _leadFramesRemaining -= chunk;
                 space -= chunk;
             }
@@ -214,7 +214,7 @@ namespace FenviRen.Midi
                 if (_leadFramesRemaining > 0)
                 {
                     int chunk = (int)Math.Min(Math.Min(space, _leadFramesRemaining), MAX_CHUNK);
-                    Array.Clear(_sl, 0, chunk); Array.Clear(_sr2, 0, chunk); _ring.WriteFromMono(_sl, _sr2, chunk);
+                    Array.Clear(_scratchL, 0, chunk); Array.Clear(_scratchR, 0, chunk); _ring.WriteFromMono(_scratchL, _scratchR, chunk);
                     _leadFramesRemaining -= chunk;
                     space -= chunk;
                     continue;
@@ -233,8 +233,8 @@ namespace FenviRen.Midi
                 // the ring has room for more.
                 int frames = (int)Math.Min(Math.Min(space, toNext), MAX_CHUNK);
                 if (frames <= 0) return;
-                _bank.Render(_sl, _sr2, frames);
-                _ring.WriteFromMono(_sl, _sr2, frames);
+                _bank.Render(_scratchL, _scratchR, frames);
+                _ring.WriteFromMono(_scratchL, _scratchR, frames);
                 _renderCursor += frames;
                 space -= frames;
                 if (_eventIndex >= _events.Length && _renderCursor >= _tailEndSample)

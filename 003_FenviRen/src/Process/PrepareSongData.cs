@@ -538,15 +538,15 @@ namespace FenviRen.Process
             int i = 0;
             while (i < SongObject.midiData.Count)
             {
-                MidiPlayList temp = (MidiPlayList)SongObject.midiData[i];
-                if (Utility.Utility.isDoubleEqual(temp.time, time) || i == SongObject.midiData.Count - 1 || time < temp.time)
+                MidiPlayList current = (MidiPlayList)SongObject.midiData[i];
+                if (Utility.Utility.isDoubleEqual(current.time, time) || i == SongObject.midiData.Count - 1 || time < current.time)
                 {
                     return i;
                 }
-                MidiPlayList temp1 = (MidiPlayList)SongObject.midiData[i + 1];
-                if (temp.time < time && time < temp1.time)
+                MidiPlayList next = (MidiPlayList)SongObject.midiData[i + 1];
+                if (current.time < time && time < next.time)
                 {
-                    if (time - temp.time < temp1.time - time)
+                    if (time - current.time < next.time - time)
                         return i;
                     else
                         return i + 1;

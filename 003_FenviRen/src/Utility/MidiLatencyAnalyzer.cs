@@ -244,7 +244,7 @@ namespace FenviRen.Utility
         /// </summary>
         private static bool HasSignal(byte[] buf, int len, WaveFormat fmt)
         {
-            const short ZERO_S16 = 983;
+            const short THRESHOLD_S16 = 983;
 
             if (fmt.Encoding == WaveFormatEncoding.IeeeFloat)
             {
@@ -259,7 +259,7 @@ namespace FenviRen.Utility
                 for (int i = 0; i + 2 <= len; i += 2)
                 {
                     short v = BitConverter.ToInt16(buf, i);
-                    if (Math.Abs((int)v) > ZERO_S16) return true;
+                    if (Math.Abs((int)v) > THRESHOLD_S16) return true;
                 }
             }
             return false;
