@@ -40,7 +40,7 @@ namespace FenviRen
         public static WebSocketBehavior a;
         public static bool isBrowserCall = false;
         public static string token = "";
-        public static int APP_STATE = 0;
+        public static int APP_STATE = Constants.NORMAL;
         public static string keepAliveSessionID = "";
         public static System.Collections.ArrayList listDevices = new System.Collections.ArrayList();
         public static System.Collections.ArrayList listMidiEvents = new System.Collections.ArrayList();
@@ -83,7 +83,7 @@ namespace FenviRen
                         LoggerManager.logInfo("method 45 request = " + Sessions.Count);
                         keepAliveSessionID = "";
                         token = "";
-                        APP_STATE = 0;
+                        APP_STATE = Constants.NORMAL;
                     }
 
                     // Methods 48 and 53 make this session the one stored in
@@ -96,7 +96,7 @@ namespace FenviRen
                     // "SUCCESS"; exceptions from process or from an unknown ID are logged and the
                     // browser gets no response.
                     if (flow != null)
-                        composeResponseMessage(flow.process(requestData.data, this.ID, requestData), 0, "SUCCESS", requestData);
+                        composeResponseMessage(flow.process(requestData.data, this.ID, requestData), Constants.SUCCESS_CODE, "SUCCESS", requestData);
                     else
                     {
                         LoggerManager.logInfo("Invalid method ID = " + requestData.methodName);
@@ -178,7 +178,7 @@ namespace FenviRen
                     LoggerManager.logInfo("Keep Alive from Front End is disconnected: " + this.ID);
                     keepAliveSessionID = "";
                     token = "";
-                    APP_STATE = 0;
+                    APP_STATE = Constants.NORMAL;
                 }
                 base.OnClose(e);
             }
@@ -201,7 +201,7 @@ namespace FenviRen
                     LoggerManager.logInfo("Keep Alive from Front End is disconnected: ");
                     keepAliveSessionID = "";
                     token = "";
-                    APP_STATE = 0;
+                    APP_STATE = Constants.NORMAL;
                 }
             }
             catch (Exception ex)

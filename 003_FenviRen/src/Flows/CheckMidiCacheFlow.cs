@@ -38,7 +38,7 @@ namespace FenviRen.Flows
                 MidiInfoResult midiInfoResult = MidiInfoScanner.Scan(decrypted);
                 response.Add("lastMidiModified", song.lastModifiedDate);
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
                 response.Add("tempoMapMidi", midiInfoResult.TempoMap);
                 response.Add("instruments", midiInfoResult.Instruments);
             }
@@ -47,7 +47,7 @@ namespace FenviRen.Flows
                 LoggerManager.logInfo(e.Message);
                 response.Add("message", e.Message);
                 // Errors use code 0 like success; callers must check the message.
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             return response;
         }

@@ -38,14 +38,14 @@ namespace FenviRen.Flows
                 response.Add("notation", notation);
                 response.Add("lastXmlModified", exercise.lastModifiedDate);
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {
                 LoggerManager.logInfo(e.Message);
                 response.Add("message", e.Message);
                 // Errors use code 0 like success; callers must check the message.
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             return response;
         }

@@ -29,7 +29,7 @@ namespace FenviRen.Flows
                 }
 
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
 
             }
             catch (Exception ex)
@@ -38,7 +38,7 @@ namespace FenviRen.Flows
                 returnData.Add("message", ex.Message);
                 // Code stays 0 on failure too, so callers must read the message to tell success
                 // from failure.
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
 
             return returnData;

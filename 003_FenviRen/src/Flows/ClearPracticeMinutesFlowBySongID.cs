@@ -27,7 +27,7 @@ namespace FenviRen.Flows
                 }
 
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
 
             }
             catch (Exception ex)
@@ -35,7 +35,7 @@ namespace FenviRen.Flows
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", ex.Message);
                 // Failure also returns code 0, so only the message tells success from failure.
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
 
             return returnData;

@@ -23,7 +23,7 @@ namespace FenviRen.Flows
             catch (Exception)
             {
                 response.Add("message", "");
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

@@ -31,7 +31,7 @@ namespace FenviRen.Flows
                 }
                 response.Add("EncryptionKey", Utility.Utility.Decrypt(keyCrypt));
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception)
             {

@@ -20,7 +20,7 @@ namespace FenviRen.Flows
             ArrayList listActivatedNode = new ArrayList();
             
             returnData.Add("message", "CONNECTED");
-            returnData.Add("code", 00);
+            returnData.Add("code", Constants.SUCCESS_CODE);
             
             return returnData;
         }

@@ -24,7 +24,7 @@ namespace FenviRen.Flows
                 var beginDate = DateTime.UtcNow;
                 while(true)
                 {
-                    if (FenviRenFlow.APP_STATE == 2 || (DateTime.UtcNow - beginDate).TotalSeconds > 10)
+                    if (FenviRenFlow.APP_STATE == Constants.PLAYMIDI || (DateTime.UtcNow - beginDate).TotalSeconds > 10)
                     {
                         Console.WriteLine("GetLatencyFlow break....");
                         break;
@@ -36,13 +36,13 @@ namespace FenviRen.Flows
                 // last, possibly the initial 0.
                 returnData.Add("latency", SongObject.latency);
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", "MIDI DID NOT SAVED");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             return returnData;
         }

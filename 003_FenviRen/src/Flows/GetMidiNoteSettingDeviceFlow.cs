@@ -39,18 +39,18 @@ namespace FenviRen.Flows
                         note.Add("octave", wnote.octave);
                         response.Add("note", note);
                         response.Add("message", "SUCCESS");
-                        response.Add("code", 0);
+                        response.Add("code", Constants.SUCCESS_CODE);
                     }
                     else
                     {
                         response.Add("message", "DO NOT HAVE MIDI MESSAGE");
-                        response.Add("code", -1);
+                        response.Add("code", Constants.UNSUCCESS_CODE);
                     }
                 }
                 catch (Exception e)
                 {
                     response.Add("message", e.Message);
-                    response.Add("code", -1);
+                    response.Add("code", Constants.UNSUCCESS_CODE);
                 }
                 // The list is cleared on every path, including the no-message case and errors.
                 FenviRenFlow.listMidiEvents.Clear();

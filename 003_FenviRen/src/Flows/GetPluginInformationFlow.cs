@@ -36,14 +36,14 @@ namespace FenviRen.Flows
 
                 response.Add("installationId", installationId);
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
                 response.Add("version", "0.0.12.3");
             }
             catch (Exception)
             {
                 response.Add("installationId", "");
                 response.Add("message", "Can not create or get installation ID");
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
                 response.Add("version", "0.0.12.3");
             }
             return response;

@@ -20,7 +20,7 @@ namespace FenviRen.Flows
                 // Each call replaces the stored id, so only the latest session is kept.
                 FenviRenFlow.keepAliveSessionID = socketSessionID;
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception)
             {

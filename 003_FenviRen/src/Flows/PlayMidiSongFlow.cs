@@ -37,7 +37,7 @@ namespace FenviRen.Flows
                     // SUCCESS is added before playback starts. If execute throws, the catch
                     // replaces it with the error.
                     returnData.Add("message", "SUCCESS");
-                    returnData.Add("code", 0);
+                    returnData.Add("code", Constants.SUCCESS_CODE);
                 }
                 var playAudio = new PlaySongLogic();
                 playAudio.jsonRequest = requestData;
@@ -48,7 +48,7 @@ namespace FenviRen.Flows
                 // The error text is used as the key, with FAILED as its value.
                 returnData.Remove("message");
                 returnData[ex.Message] = "FAILED";
-                returnData["code"] = -1;
+                returnData["code"] = Constants.UNSUCCESS_CODE;
                 LoggerManager.logInfo(ex.Message);
             }
 

@@ -26,15 +26,15 @@ namespace FenviRen.Flows
 				// sees the new start time.
 				FenviRenFlow.baseTime = DateTime.UtcNow;
 				// State 4 is the wait-mode state. The stop flow resets it to 0.
-				FenviRenFlow.APP_STATE = 4;
+				FenviRenFlow.APP_STATE = Constants.WAIT4MEMODE;
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", "MIDI DID NOT SAVED");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             return returnData;
         }

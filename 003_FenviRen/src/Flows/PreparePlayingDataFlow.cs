@@ -15,7 +15,7 @@ namespace FenviRen.Flows
         override public Object process(Object data, string socketSessionID, BaseRequestJSonObject requestData)
         {
             // State 6 is set before any preparation. It stays set even if preparation fails.
-            FenviRenFlow.APP_STATE = 6;
+            FenviRenFlow.APP_STATE = Constants.PREPAREPLAYINGDATA;
 
             Dictionary<object, object> returnData = new Dictionary<object, object>();
             try
@@ -49,13 +49,13 @@ namespace FenviRen.Flows
 				// Reported as 1 only when a device with a non-blank name is selected.
 				returnData["isSetDevice"] = isSetDevice ? 1 : 0;
                 // A failed preparation keeps its code -1.
-                if (Convert.ToInt32(returnData["code"]) == 0) returnData["message"] = "SUCCESS";
+                if (Convert.ToInt32(returnData["code"]) == Constants.SUCCESS_CODE) returnData["message"] = "SUCCESS";
             }
             catch (Exception e)
             {
                 LoggerManager.logInfo(e.Message);
                 returnData["message"] = "MIDI DID NOT SAVED";
-                returnData["code"] = -1;
+                returnData["code"] = Constants.UNSUCCESS_CODE;
             }
             
             return returnData;

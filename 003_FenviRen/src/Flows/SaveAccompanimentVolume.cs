@@ -90,13 +90,13 @@ namespace FenviRen.Flows
                     throw new Exception("No volume data: need 'accompanimentVolume', 'instrumentVolumes' or 'audioVolumes'");
                 }
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", ex.Message);
-                returnData.Add("code", -1);
+                returnData.Add("code", Constants.UNSUCCESS_CODE);
             }
             return returnData;
         }

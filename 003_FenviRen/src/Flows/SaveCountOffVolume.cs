@@ -27,13 +27,13 @@ namespace FenviRen.Flows
                 // Stored on the 0 to 100 scale that the other volumes use.
                 SongObject.volumeCountOff = volume;
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", ex.Message);
-                returnData.Add("code", -1);
+                returnData.Add("code", Constants.UNSUCCESS_CODE);
             }
 
             return returnData;

@@ -31,7 +31,7 @@ namespace FenviRen.Flows
                 // WriteAllText overwrites any earlier key for this client.
                 File.WriteAllText(Utility.Utility.strCacheFolderPath(requestData.clientID), Utility.Utility.Encrypt(keyCode));
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {

@@ -30,13 +30,13 @@ namespace FenviRen.Flows
                 // by 100. For example, 60 becomes 0.6.
                 MetronomePlayer.Shared.Volume = (SongObject.metronomeVolume)/ 100.0f;
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", ex.Message);
-                returnData.Add("code", -1);
+                returnData.Add("code", Constants.UNSUCCESS_CODE);
             }
 
             return returnData;

@@ -55,7 +55,7 @@ namespace FenviRen.Flows
                     SongHelper.updateNewSong(song);
                 }
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
                 response.Add("tempoMapMidi", midiInfoResult.TempoMap);
                 response.Add("instruments", midiInfoResult.Instruments);
             }

@@ -46,14 +46,14 @@ namespace FenviRen.Flows
 
                 {
                     returnData.Add("message", "SUCCESS");
-                    returnData.Add("code", 0);
+                    returnData.Add("code", Constants.SUCCESS_CODE);
                 }
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", ex.Message);
-                returnData.Add("code", -1);
+                returnData.Add("code", Constants.UNSUCCESS_CODE);
             }
 
             return returnData;

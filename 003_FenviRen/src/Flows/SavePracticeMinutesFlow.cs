@@ -48,7 +48,7 @@ namespace FenviRen.Flows
                 if (seconds == "" || rednote == "" || songID == "")
                 {
                     returnData.Add("message", "Seconds value or rednote value is NULL. Invalid data.");
-                    returnData.Add("code", -1);
+                    returnData.Add("code", Constants.UNSUCCESS_CODE);
                 }
                 else
                 {
@@ -72,13 +72,13 @@ namespace FenviRen.Flows
                         throw new Exception("Can not save data ta DB");
                     }
                     returnData.Add("message", "SUCCESS");
-                    returnData.Add("code", 0);
+                    returnData.Add("code", Constants.SUCCESS_CODE);
                 }
             }
             catch (Exception ex)
             {
                 returnData.Add("message", ex.Message);
-                returnData.Add("code", -1);
+                returnData.Add("code", Constants.UNSUCCESS_CODE);
             }
 
             return returnData;

@@ -23,7 +23,7 @@ namespace FenviRen.Flows
                 {
                     FenviRenFlow.token = jsonData["token"].ToString();
                     response.Add("message", "SUCCESS");
-                    response.Add("code", 0);
+                    response.Add("code", Constants.SUCCESS_CODE);
                 }
                 else
                 {
@@ -35,7 +35,7 @@ namespace FenviRen.Flows
             catch (Exception e)
             {
                 response.Add("message", e.Message);
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

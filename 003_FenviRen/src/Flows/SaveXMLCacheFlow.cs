@@ -50,7 +50,7 @@ namespace FenviRen.Flows
                     ExersiseHelper.updateExersise(exercise);
                 }
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {

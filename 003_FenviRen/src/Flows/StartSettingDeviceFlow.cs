@@ -17,7 +17,7 @@ namespace FenviRen.Flows
             Dictionary<object, object> response = new Dictionary<object, object>();
             try
             {
-                FenviRenFlow.APP_STATE = 3;
+                FenviRenFlow.APP_STATE = Constants.DEVICESETTING;
 
                 // Locked because the MIDI input side fills this list concurrently.
                 lock (FenviRenFlow.listMidiEvents)
@@ -25,13 +25,13 @@ namespace FenviRen.Flows
                     FenviRenFlow.listMidiEvents.Clear();
                 }
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {
                 LoggerManager.logInfo(e.Message);
                 response.Add("message", "");
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

@@ -26,15 +26,15 @@ namespace FenviRen.Flows
             
             try
             {
-                FenviRenFlow.APP_STATE = 5;
+                FenviRenFlow.APP_STATE = Constants.DEVICESETTING_SINGLECONNECTION;
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", "MIDI DID NOT SAVED");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             return returnData;
         }

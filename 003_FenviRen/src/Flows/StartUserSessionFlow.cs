@@ -70,12 +70,12 @@ namespace FenviRen.Flows
                 response.Add("speakerPc", user.speakerPc);
                 response.Add("virtualPianoSoundVolume", user.speakerPcVelocity);
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {
                 response.Add("message", e.Message);
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

@@ -62,7 +62,7 @@ namespace FenviRen.Flows
                 // stopped.
                 Thread.Sleep(200);
 
-                FenviRenFlow.APP_STATE = 0;
+                FenviRenFlow.APP_STATE = Constants.NORMAL;
                 
                 // Each recorded event becomes its own entry with a one-note noteList and its press
                 // time; an empty list yields an empty eventList.
@@ -86,7 +86,7 @@ namespace FenviRen.Flows
                 }
                 response.Add("eventList", arrEventList);
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
                 // The list is cleared under its lock so events are not returned twice by a later
                 // request.
                 lock (FenviRenFlow.listMidiEvents)
@@ -99,7 +99,7 @@ namespace FenviRen.Flows
                 LoggerManager.logInfo(e.Message);
                 response.Add("eventList", arrEventList);
                 response.Add("message", e.Message);
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             if (isStopping) FenviRenFlow.isWaitingToStop = false;
             return response;

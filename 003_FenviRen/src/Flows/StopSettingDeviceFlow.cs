@@ -11,7 +11,7 @@ namespace FenviRen.Flows
         override public Object process(Object data, string socketSessionID, BaseRequestJSonObject requestData)
         {
             // The state is reset before the try block, so it is cleared even if later steps fail.
-            FenviRenFlow.APP_STATE = 0;
+            FenviRenFlow.APP_STATE = Constants.NORMAL;
             Dictionary<object, object> returnData = new Dictionary<object, object>();
 
             try
@@ -21,13 +21,13 @@ namespace FenviRen.Flows
                 System.Threading.Thread.Sleep(50);
                 Program.clientConnection = null;
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
 
             }
             catch (Exception ex)
             {
                 returnData.Add("message", "");
-                returnData.Add("code", -1);
+                returnData.Add("code", Constants.UNSUCCESS_CODE);
                 
             }
 

@@ -14,19 +14,19 @@ namespace FenviRen.Flows
         public override Object process(Object data, String socketSessionID, BaseRequestJSonObject requestData)
         {
             // The state is reset before the try, so it changes even when the clear fails.
-            FenviRenFlow.APP_STATE = 0;
+            FenviRenFlow.APP_STATE = Constants.NORMAL;
             
             Dictionary<object, object> response = new Dictionary<object, object>();
             try
             {
                 Utility.Utility.clearListMidiEvents();
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception)
             {
                 response.Add("message", "");
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

@@ -24,18 +24,18 @@ namespace FenviRen.Flows
             {
                 // Leaving wait mode returns the app to state 0 and drops the client connection, as
                 // StopSettingDeviceFlow does.
-                FenviRenFlow.APP_STATE = 0;
+                FenviRenFlow.APP_STATE = Constants.NORMAL;
                 System.Threading.Thread.Sleep(50);
                 Program.clientConnection = null;
                 returnData.Add("message", "SUCCESS");
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception ex)
             {
                 LoggerManager.logInfo(ex.Message);
                 returnData.Add("message", "MIDI DID NOT SAVED");
                 // Failure also returns code 0, with a message left over from other flows.
-                returnData.Add("code", 0);
+                returnData.Add("code", Constants.SUCCESS_CODE);
             }
             return returnData;
         }

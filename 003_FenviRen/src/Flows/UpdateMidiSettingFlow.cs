@@ -35,13 +35,13 @@ namespace FenviRen.Flows
                 FenviRenFlow.isPlayMidiMessage = speakerPc;
                 FenviRenFlow.currentUser = user;
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {
                 LoggerManager.logInfo(e.Message);
                 response.Add("message", e.Message);
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

@@ -24,13 +24,13 @@ namespace FenviRen.Flows
                 device.deviceName = jsonData["deviceName"].ToString();
                 MidiInOut.updateActiveDevice(device);
                 response.Add("message", "SUCCESS");
-                response.Add("code", 0);
+                response.Add("code", Constants.SUCCESS_CODE);
             }
             catch (Exception e)
             {
                 LoggerManager.logInfo(e.Message);
                 response.Add("message", "MIDI DID NOT SAVED");
-                response.Add("code", -1);
+                response.Add("code", Constants.UNSUCCESS_CODE);
             }
             return response;
         }

@@ -348,7 +348,7 @@ namespace FenviRen.Midi
                                     LoggerManager.logInfo(ex.Message);
                                 }
                             }
-                            if (FenviRenFlow.APP_STATE == 3)
+                            if (FenviRenFlow.APP_STATE == Global_Object.Constants.DEVICESETTING)
                             {
                                 // In state 3 the list is cleared before each press, so it holds
                                 // only the latest key. State 2 adds to the list with a timestamp
@@ -361,11 +361,11 @@ namespace FenviRen.Midi
                                     FenviRenFlow.listMidiEvents.Add(midiEvent);
                                 }
                             }
-                            if (FenviRenFlow.APP_STATE == 5)
+                            if (FenviRenFlow.APP_STATE == Global_Object.Constants.DEVICESETTING_SINGLECONNECTION)
                             {
                                 sendDataToSocketClient(noteEvent, 1);
                             }
-                            if (FenviRenFlow.APP_STATE == 2)
+                            if (FenviRenFlow.APP_STATE == Global_Object.Constants.PLAYMIDI)
                             {
                                 MidiEvent midiEvent = new MidiEvent();
                                 midiEvent.note = noteEvent;
@@ -377,7 +377,7 @@ namespace FenviRen.Midi
                                     FenviRenFlow.listMidiEvents.Add(midiEvent);
                                 }
                             }
-                            if (FenviRenFlow.APP_STATE == 4)
+                            if (FenviRenFlow.APP_STATE == Global_Object.Constants.WAIT4MEMODE)
                             {
                                 sendDataToSocketClient(noteEvent, 1);
                             }
@@ -390,7 +390,7 @@ namespace FenviRen.Midi
                                 LivePiano.Shared.NoteOff(noteEvent.NoteNumber);
                             }
                             catch { }
-                            if (FenviRenFlow.APP_STATE == 4)
+                            if (FenviRenFlow.APP_STATE == Global_Object.Constants.WAIT4MEMODE)
                             {
                                 sendDataToSocketClient(noteEvent, 0);
                             }
@@ -412,7 +412,7 @@ namespace FenviRen.Midi
                     }
                     catch { }
                     System.Console.WriteLine("Note OFF: " + noteEvent.NoteNumber.ToString());
-                    if (FenviRenFlow.APP_STATE == 4)
+                    if (FenviRenFlow.APP_STATE == Global_Object.Constants.WAIT4MEMODE)
                     {
                         sendDataToSocketClient(noteEvent, 0);
                     }

@@ -67,7 +67,7 @@ namespace FenviRen.Midi
                             FenviRen.Midi.MidiMonitoring.isForceReload = false;
                         }
                         // The count-off engine is kept ready in every state except 1 and 2.
-                        if (FenviRenFlow.APP_STATE != 2 && FenviRenFlow.APP_STATE != 1)
+                        if (FenviRenFlow.APP_STATE != Global_Object.Constants.PLAYMIDI && FenviRenFlow.APP_STATE != Global_Object.Constants.COUNTOFF)
                         {
                             FenviRen.CountOffPlayer.CountOffPlayer.EnsureEngine(null);
                         }

@@ -218,7 +218,7 @@ namespace FenviRen.Process
                     // Duration is the count-off tick count times the tick spacing, e.g. 4 ticks ×
                     // 500 = 2000. It is not the song length.
                     execData.Add("duration", SongObject.playNumberOfTicks * SongObject.playTickSpacing);
-                    execData.Add("code", 0);
+                    execData.Add("code", Constants.SUCCESS_CODE);
                     execData.Add("isSetDevice", 0);
                     execData.Add("message", "PREPARE DATA SUCCESS");
 
@@ -227,7 +227,7 @@ namespace FenviRen.Process
                 {
                     LoggerManager.logInfo(ex.Message);
                     execData.Add("duration", 0);
-                    execData.Add("code", -1);
+                    execData.Add("code", Constants.UNSUCCESS_CODE);
                     // On failure, isSetDevice carries an error string instead of 0, and no
                     // "message" key is added.
                     execData.Add("isSetDevice", "ERROR OCCURED WHEN PROCESSING");
