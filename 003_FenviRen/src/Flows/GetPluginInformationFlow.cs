@@ -37,14 +37,14 @@ namespace FenviRen.Flows
                 response.Add("installationId", installationId);
                 response.Add("message", "SUCCESS");
                 response.Add("code", Constants.SUCCESS_CODE);
-                response.Add("version", "0.0.12.3");
+                response.Add("version", Constants.PLUGIN_VERSION_VALUE);
             }
             catch (Exception)
             {
                 response.Add("installationId", "");
                 response.Add("message", "Can not create or get installation ID");
                 response.Add("code", Constants.UNSUCCESS_CODE);
-                response.Add("version", "0.0.12.3");
+                response.Add("version", Constants.PLUGIN_VERSION_VALUE);
             }
             return response;
         }

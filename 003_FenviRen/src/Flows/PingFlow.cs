@@ -16,7 +16,7 @@ namespace FenviRen.Flows
             Dictionary<object, object> response = new Dictionary<object, object>();
             try
             {
-                response.Add("pluginVersion", "0.0.12.3");
+                response.Add("pluginVersion", Constants.PLUGIN_VERSION_VALUE);
                 response.Add("startTimeStamp", FenviRenFlow.startTimeStamp);
             }
             catch (Exception)

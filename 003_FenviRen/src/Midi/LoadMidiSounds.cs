@@ -99,9 +99,9 @@ namespace FenviRen.Midi
                 SongObject.countOffSoundCollectionFrontEnd.Add("sixteenSound", 16);
                 // Keys 25 to 27 line up with the soundNO values in loadCountOffWavFiles; the two
                 // tables must stay in step.
-                SongObject.countOffSoundCollectionFrontEnd.Add("metronomeSound", 25);
-                SongObject.countOffSoundCollectionFrontEnd.Add("setSound", 26);
-                SongObject.countOffSoundCollectionFrontEnd.Add("goSound", 27);
+                SongObject.countOffSoundCollectionFrontEnd.Add("metronomeSound", Constants.tickSound);
+                SongObject.countOffSoundCollectionFrontEnd.Add("setSound", Constants.setSound);
+                SongObject.countOffSoundCollectionFrontEnd.Add("goSound", Constants.goSound);
             }
             catch (Exception e)
             {
@@ -165,9 +165,9 @@ namespace FenviRen.Midi
                 new CountOffSound() { soundNO = 14, soundName = "fourteen" },
                 new CountOffSound() { soundNO = 15, soundName = "fifteen" },
                 new CountOffSound() { soundNO = 16, soundName = "sixteen" },
-                new CountOffSound() { soundNO = 25, soundName = "_hihat_short_loud" },
-                new CountOffSound() { soundNO = 26, soundName = "set" },
-                new CountOffSound() { soundNO = 27, soundName = "go" },
+                new CountOffSound() { soundNO = Constants.tickSound, soundName = "_hihat_short_loud" },
+                new CountOffSound() { soundNO = Constants.setSound, soundName = "set" },
+                new CountOffSound() { soundNO = Constants.goSound, soundName = "go" },
             };
             return listCountOffSoundItems;
         }

@@ -393,9 +393,9 @@ namespace FenviRen.Midi
         {
             if (events == null) return;
             lock (_loadLock) {
-            // Sized 16 because the low nibble of the status byte gives channels 0 to 15.
-            int[] snap = new int[16];
-            bool[] done = new bool[16];
+            // One slot per channel: the low nibble of the status byte gives channels 0 to 15.
+            int[] snap = new int[CHANNELS];
+            bool[] done = new bool[CHANNELS];
             for (int i = 0; i < events.Length; i++)
             {
                 int hi = events[i].Status & 0xF0;

@@ -75,7 +75,7 @@ namespace FenviRen.Players
             Stop();
             IsCancelled = false;
 
-            var sound = CountOffPcmCache.Get(25); // cached PCM — no sync disk I/O
+            var sound = CountOffPcmCache.Get(Global_Object.Constants.tickSound); // cached PCM — no sync disk I/O
             if (sound == null)
             {
                 System.Console.WriteLine("[Metronome] ERROR: tickSound idx=25 not in PCM cache");

@@ -273,22 +273,22 @@ namespace FenviRen.Utility
 					if (startBeat == 1) 
 					{
 						if (i == 1)
-							soundIndex = 26;
+							soundIndex = Global_Object.Constants.setSound;
 						else if (i == 3)
-							soundIndex = 27;
+							soundIndex = Global_Object.Constants.goSound;
 						else
-							soundIndex = 25;
+							soundIndex = Global_Object.Constants.tickSound;
 					}
 					else
 					{
 						if (i == 1)
 							soundIndex = 1;
 						else if (i == 3)
-							soundIndex = 26;
+							soundIndex = Global_Object.Constants.setSound;
 						else if (i == 5)
-							soundIndex = 27;
+							soundIndex = Global_Object.Constants.goSound;
 						else
-							soundIndex = 25;	
+							soundIndex = Global_Object.Constants.tickSound;	
 					}
 				}
 				else
@@ -298,11 +298,11 @@ namespace FenviRen.Utility
 					{
 						if (value == countQuarter) 
 						{
-							soundIndex = 27;
+							soundIndex = Global_Object.Constants.goSound;
 						}
 						else if (value == countQuarter - 1)
 						{
-							soundIndex = 26;
+							soundIndex = Global_Object.Constants.setSound;
 						}
 						else 
 						{
@@ -312,7 +312,7 @@ namespace FenviRen.Utility
 					}
 					else 
 					{
-						soundIndex = 25;
+						soundIndex = Global_Object.Constants.tickSound;
 					}
 				}
 
