@@ -202,8 +202,8 @@ namespace FenviRen.Utility
                 Thread.Sleep(CAPTURE_STABILIZE_MS);
 
                 // 1000Hz のスクエアトーン
-                var tone = new SquareToneProvider(48000, 2, 1000.0, 0.8f, INTER_ITERATION_DELAY_MS);
-                outDevice = new WasapiOut(AudioClientShareMode.Shared, CAPTURE_STABILIZE_MS);
+                var tone = new SquareToneProvider(48000, 2, 1000.0, 0.8f, 80);
+                outDevice = new WasapiOut(AudioClientShareMode.Shared, 50);
                 outDevice.Init(tone);
                 // 出力デバイスの準備待ち
                 Thread.Sleep(20);
