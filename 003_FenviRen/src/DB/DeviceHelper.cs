@@ -14,15 +14,14 @@ namespace FenviRen.DB
         /// </summary>
         public static Device getDeviceByID(string deviceID)
         {
-            Device device;
             try
             {
                 // The deviceName primary key is compared with Equals, so the match is
                 // case-sensitive and yields at most one row.
-                foreach (Device device2 in DBConnection.Instance.Table<Device>().Where(v => v.deviceName.Equals(deviceID)))
+                foreach (Device device in DBConnection.Instance.Table<Device>().Where(v => v.deviceName.Equals(deviceID)))
                 {
                     DBConnection.releaseSQLITEConnection();
-                    return device2;
+                    return device;
                 }
             }
             catch (Exception exception)
@@ -30,8 +29,7 @@ namespace FenviRen.DB
                 LoggerManager.logInfo(exception.Message);
             }
             DBConnection.releaseSQLITEConnection();
-            device = null;
-            return device;
+            return null;
         }
 
         /// <summary>
@@ -114,7 +112,7 @@ namespace FenviRen.DB
         {
             try
             {
-                if (DBConnection.Instance.Execute("UPDATE Device SET isLatest = 0", new object[0]) == 1)
+                if (DBConnection.Instance.Execute("UPDATE Device SET isLatest = 0") == 1)
                 {
                     DBConnection.releaseSQLITEConnection();
                     return true;

@@ -16,13 +16,12 @@ namespace FenviRen.DB
         /// </summary>
         public static Exersise getExersiseByID(string exersiseID)
         {
-            Exersise exersise;
             try
             {
-                foreach (Exersise exersise2 in DBConnection.Instance.Table<Exersise>().Where(v => v.exersiseId.Equals(exersiseID)))
+                foreach (Exersise exersise in DBConnection.Instance.Table<Exersise>().Where(v => v.exersiseId.Equals(exersiseID)))
                 {
                     DBConnection.releaseSQLITEConnection();
-                    return exersise2;
+                    return exersise;
                 }
             }
             catch (Exception exception)
@@ -30,8 +29,7 @@ namespace FenviRen.DB
                 LoggerManager.logInfo(exception.Message);
             }
             DBConnection.releaseSQLITEConnection();
-            exersise = null;
-            return exersise;
+            return null;
         }
 
         /// <summary>

@@ -44,9 +44,7 @@ namespace FenviRen.DB
         {
             try
             {
-                int temp = DBConnection.Instance.Insert(practice);
-                
-                if (temp == 1)
+                if (DBConnection.Instance.Insert(practice) == 1)
                 {
                     DBConnection.releaseSQLITEConnection();
                     return true;
@@ -72,8 +70,7 @@ namespace FenviRen.DB
         {
             try
             {
-                int temp = DBConnection.Instance.Execute("DELETE FROM " + typeof(PracticeMinutes).Name + " WHERE  clientID=?", clientID);
-                if (temp != -1)
+                if (DBConnection.Instance.Execute("DELETE FROM " + typeof(PracticeMinutes).Name + " WHERE  clientID=?", clientID) != -1)
                 {
                     DBConnection.releaseSQLITEConnection();
                     return true;
@@ -100,8 +97,7 @@ namespace FenviRen.DB
         {
             try
             {
-                int temp = DBConnection.Instance.Execute("DELETE FROM " + typeof(PracticeMinutes).Name + " WHERE clientID=? and songID=? and tempo=?", clientID, songID, tempo);
-                if (temp != -1)
+                if (DBConnection.Instance.Execute("DELETE FROM " + typeof(PracticeMinutes).Name + " WHERE clientID=? and songID=? and tempo=?", clientID, songID, tempo) != -1)
                 {
                     DBConnection.releaseSQLITEConnection();
                     return true;
@@ -129,8 +125,7 @@ namespace FenviRen.DB
             try
             {
                 // Delete record lower
-                int temp = DBConnection.Instance.Execute("DELETE FROM " + typeof(PracticeMinutes).Name + " WHERE timestamp <" + timestamp.ToString());
-                if (temp != -1)
+                if (DBConnection.Instance.Execute("DELETE FROM " + typeof(PracticeMinutes).Name + " WHERE timestamp <" + timestamp.ToString()) != -1)
                 {
                     DBConnection.releaseSQLITEConnection();
                     return true;

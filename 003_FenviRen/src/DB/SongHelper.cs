@@ -15,13 +15,12 @@ namespace FenviRen.DB
         /// </summary>
         public static Song getSongByID(string songID)
         {
-            Song song;
             try
             {
-                foreach (Song song2 in DBConnection.Instance.Table<Song>().Where(v => v.songId.Equals(songID)))
+                foreach (Song song in DBConnection.Instance.Table<Song>().Where(v => v.songId.Equals(songID)))
                 {
                     DBConnection.releaseSQLITEConnection();
-                    return song2;
+                    return song;
                 }
             }
             catch (Exception exception)
@@ -29,8 +28,7 @@ namespace FenviRen.DB
                 LoggerManager.logInfo(exception.Message);
             }
             DBConnection.releaseSQLITEConnection();
-            song = null;
-            return song;
+            return null;
         }
 
         /// <summary>

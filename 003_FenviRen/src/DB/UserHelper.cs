@@ -15,13 +15,12 @@ namespace FenviRen.DB
         /// </summary>
         public static User getUserByID(string userID)
         {
-            User user;
             try
             {
-                foreach (User user2 in DBConnection.Instance.Table<User>().Where(v => v.userId.Equals(userID)))
+                foreach (User user in DBConnection.Instance.Table<User>().Where(v => v.userId.Equals(userID)))
                 {
                     DBConnection.releaseSQLITEConnection();
-                    return user2;
+                    return user;
                 }
             }
             catch (Exception exception)
@@ -29,8 +28,7 @@ namespace FenviRen.DB
                 LoggerManager.logInfo(exception.Message);
             }
             DBConnection.releaseSQLITEConnection();
-            user = null;
-            return user;
+            return null;
         }
 
         /// <summary>

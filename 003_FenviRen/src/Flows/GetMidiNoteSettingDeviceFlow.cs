@@ -32,7 +32,7 @@ namespace FenviRen.Flows
                         
                         // MIDI velocity runs 0 to 127, so 127 maps to 100 and 64 to 50 (truncated
                         // from 50.39).
-                        response.Add("percent", (int)(((float)me.note.Velocity / 127f) * 100));
+                        response.Add("percent", (int)(me.note.Velocity / 127f * 100));
 
                         WhiteNote wnote = WhiteNoteConverter.getWhiteNote(me.note.NoteNumber);
                         note.Add("pitch", wnote.pitch);

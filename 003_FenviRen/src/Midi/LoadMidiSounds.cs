@@ -147,7 +147,7 @@ namespace FenviRen.Midi
         /// </summary>
         public static List<CountOffSound> loadCountOffWavFiles()
         {
-            List<CountOffSound> listCountOffSoundItems = new List<CountOffSound>() {
+            return new List<CountOffSound>() {
 
                 new CountOffSound() { soundNO = 1, soundName = "one" },
                 new CountOffSound() { soundNO = 2, soundName = "two" },
@@ -169,7 +169,6 @@ namespace FenviRen.Midi
                 new CountOffSound() { soundNO = Constants.setSound, soundName = "set" },
                 new CountOffSound() { soundNO = Constants.goSound, soundName = "go" },
             };
-            return listCountOffSoundItems;
         }
     }
 }

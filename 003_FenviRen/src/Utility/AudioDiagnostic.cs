@@ -56,7 +56,7 @@ namespace FenviRen.Utility
                     var latency = client.StreamLatency;
                     var bufferSize = client.BufferSize;
                     // Frames divided by sample rate: 48000 frames at 48000Hz gives 1000.00ms.
-                    var bufferMs = (double)bufferSize * 1000.0 / format.SampleRate;
+                    var bufferMs = bufferSize * 1000.0 / format.SampleRate;
 
                     LoggerManager.logInfo($"GP delay StreamLatency: {latency / 10000.0}ms");
                     LoggerManager.logInfo($"GP delay BufferSize: {bufferSize} frames = {bufferMs:F2}ms");

@@ -45,7 +45,7 @@ namespace FenviRen.Utility
         /// </summary>
         public static void Measure()
         {
-            Task.Run(new Action(() =>
+            Task.Run(() =>
             {
                 MMDevice defaultDevice = null;
                 bool wasMuted = false;
@@ -72,7 +72,7 @@ namespace FenviRen.Utility
                     MidiCompensationMs = 0;
 
                     Log.LoggerManager.logInfo("GP delay === Measuring AUDIO ===");
-                    AudioLatencyMs = MeasureLoop(new Func<double>(MeasureAudioOnce));
+                    AudioLatencyMs = MeasureLoop(MeasureAudioOnce);
 
                     t.Stop();
 
@@ -100,7 +100,7 @@ namespace FenviRen.Utility
                         catch (Exception e) { Log.LoggerManager.logError("GP delay Unmute failed: " + e.Message); }
                     }
                 }
-            }));
+            });
         }
 
         /// <summary>

@@ -59,23 +59,20 @@ namespace FenviRen.Utility
 		public static string strCacheFolderPath(string clientID) 
 		{
 			checkCacheFolder ();
-			string folderUserPath = getUserPublicPath ()+"\\FenviRen\\cache\\"+clientID+"_EncryptionKey";
-			return folderUserPath;
+			return getUserPublicPath ()+"\\FenviRen\\cache\\"+clientID+"_EncryptionKey";
 		}
 
 		public static string strMidiCacheFolderPath(string songID) 
 		{
 			checkCacheFolder ();
-			string folderUserPath = getUserPublicPath ()+"\\FenviRen\\cache\\"+songID+"_Protected";
-			return folderUserPath;
+			return getUserPublicPath ()+"\\FenviRen\\cache\\"+songID+"_Protected";
 		}
 
 		public static void checkCacheFolder() {
 			try
 			{
 				string folderPath = getUserPublicPath () + "\\FenviRen\\cache";
-				bool isExists = Directory.Exists(folderPath);
-				if (!isExists)
+				if (!Directory.Exists(folderPath))
 					Directory.CreateDirectory (folderPath);
 			}	
 			catch (Exception ex)
@@ -96,26 +93,22 @@ namespace FenviRen.Utility
 		public static string strXMLCacheFolderPath(string songID, string lang) 
 		{
 			checkCacheFolder ();
-			string folderUserPath = getUserPublicPath () + "\\FenviRen\\cache\\" + songID + "_Protected_" + lang;
-			return folderUserPath;
+			return getUserPublicPath () + "\\FenviRen\\cache\\" + songID + "_Protected_" + lang;
 		}
 
 		public static string strPianoEXEFolderPath() 
 		{
-			string folderAppPath = AppDomain.CurrentDomain.BaseDirectory+"Startup.exe";
-			return folderAppPath;
+			return AppDomain.CurrentDomain.BaseDirectory+"Startup.exe";
 		}
 
 		public static string strWaveCacheFolderPath(int waveID) 
 		{
-			string folderAppPath = AppDomain.CurrentDomain.BaseDirectory+"\\normal\\1_"+waveID.ToString()+"_100.wav";
-			return folderAppPath;
+			return AppDomain.CurrentDomain.BaseDirectory+"\\normal\\1_"+waveID.ToString()+"_100.wav";
 		}
         
 		public static string strWavFilesCacheFolderPath(string wavename)
 	    {
-		    string folderAppPath = AppDomain.CurrentDomain.BaseDirectory+"\\countoff\\"+ wavename + ".wav";
-		    return folderAppPath;
+		    return AppDomain.CurrentDomain.BaseDirectory+"\\countoff\\"+ wavename + ".wav";
 	    }
         
 		public static bool clearListMidiDevices() 
@@ -137,13 +130,11 @@ namespace FenviRen.Utility
 		{
 			try
 			{
-				DateTime clearTime = DateTime.UtcNow;
-				return clearTime;
+				return DateTime.UtcNow;
 			}
 			catch (Exception e)
 			{
-				DateTime clearTime = DateTime.UtcNow;
-				return clearTime;
+				return DateTime.UtcNow;
 			}
 		}
 
@@ -294,7 +285,7 @@ namespace FenviRen.Utility
 				else
 				{
 					float value = isCompoundTime ? ((float)i + 2) / 3f : (float)i;
-					if (System.Math.IEEERemainder((double)value, 1.0) == 0)
+					if (System.Math.IEEERemainder(value, 1.0) == 0)
 					{
 						if (value == countQuarter) 
 						{
@@ -307,7 +298,7 @@ namespace FenviRen.Utility
 						else 
 						{
 							float beatTimes = value > beatInCompoundTime ? (float)Math.Floor((value-1)/beatInCompoundTime) : 0;
-							soundIndex = (int)(value - ((float)beatTimes * beatInCompoundTime));
+							soundIndex = (int)(value - (beatTimes * beatInCompoundTime));
 						}
 					}
 					else 
