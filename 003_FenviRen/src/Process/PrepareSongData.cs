@@ -30,7 +30,7 @@ namespace FenviRen.Process
             {
                 try
                 {
-                    // # Required: tear down any previous playback before prepping new data.
+                    // Tear down any previous playback before prepping new data.
                     PlaySongLogic.StopActivePlayback();
 
                     // The shared song state is reset before the request is parsed. If parsing
