@@ -58,7 +58,8 @@ namespace FenviRen
         public static bool isWaitingToStop = false;
 
         /// <summary>
-        /// Fixed value of 150; this file only sets it.
+        /// Fixed at 150 ms; the count-off and the song start set baseTime this much before the
+        /// song's start.
         /// </summary>
         public static int midiCoreLatency = 150;
 

@@ -16,8 +16,7 @@ namespace FenviRen.Flows
 
             try
             {
-                // A short pause before dropping the client connection. The reason is not shown
-                // here.
+                // A short pause before dropping the client connection.
                 System.Threading.Thread.Sleep(50);
                 Program.clientConnection = null;
                 returnData.Add("message", "SUCCESS");

@@ -18,7 +18,7 @@ namespace FenviRen.Midi
         public int octave { get; set; }
         public int pressTime { get; set; }
         /// <summary>
-        /// An int flag rather than bool; the shown code does not fix its values.
+        /// An int flag rather than bool: 1 for a press, 0 for a release.
         /// </summary>
         public int isNoteOn { get; set; }
     }
