@@ -47,7 +47,8 @@ static int is_keyboard(const struct dirent *entry) { return entry->d_name[0] != 
 static int keyboards(struct dirent ***names)
 {
     const char *dir = getenv("FENVIREN_MIDI_DIR");
-    if (dir == NULL) { *names = NULL; return 0; }
+    *names = NULL;
+    if (dir == NULL) return 0;
     int n = scandir(dir, names, is_keyboard, alphasort);
     return n < 0 ? 0 : n;
 }
