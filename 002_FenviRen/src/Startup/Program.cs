@@ -66,7 +66,6 @@ namespace Startup
                 RegistryKey protocolKey = key;
                 key = key.CreateSubKey(@"shell\open\command");
                 protocolKey.Close();
-                key.SetValue(string.Empty, "\"" + AppDomain.CurrentDomain.BaseDirectory + "Startup.exe\" \"%1\"");
             }
             else
             {
@@ -76,8 +75,8 @@ namespace Startup
                 RegistryKey protocolKey = Registry.ClassesRoot.OpenSubKey("pianoApp", true);
                 key = protocolKey.CreateSubKey(@"shell\open\command");
                 protocolKey.Close();
-                key.SetValue(string.Empty, "\"" + AppDomain.CurrentDomain.BaseDirectory + "Startup.exe\" \"%1\"");
             }
+            key.SetValue(string.Empty, "\"" + AppDomain.CurrentDomain.BaseDirectory + "Startup.exe\" \"%1\"");
             key.Close();
         }
 
